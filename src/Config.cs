@@ -40,6 +40,7 @@ namespace BoomLagoon
             Shop.Bind(config);
             MapLoader.Bind(config);
             Telemetry.Bind(config);
+            Surface.Bind(config);
         }
         public static class MapLoader
         {
@@ -95,6 +96,23 @@ namespace BoomLagoon
                 /// Roughly two frames at 60 fps (2 x 16.7 ms = 33.4 ms).
                 /// </summary>
                 public const float HitchMilliseconds = 33.4f;
+            }
+        }
+        public static class Surface
+        {
+            public static DevSetting<bool> ReceiveDecalsEnabled;
+            public static DevSetting<bool> FootstepSoundsEnabled;
+
+            public static void Bind(ConfigFile config)
+            {
+                ReceiveDecalsEnabled = new DevSetting<bool>(Defaults.ReceiveDecalsEnabled);
+                FootstepSoundsEnabled = new DevSetting<bool>(Defaults.FootstepSoundsEnabled);
+            }
+
+            public static class Defaults
+            {
+                public const bool ReceiveDecalsEnabled = true;
+                public const bool FootstepSoundsEnabled = true;
             }
         }
         // =====================================================================

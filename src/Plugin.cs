@@ -52,6 +52,8 @@ namespace BoomLagoon
             gameObject.AddComponent<Explosives.BomberManager>();
             gameObject.AddComponent<Explosives.RaidKit>();
             gameObject.AddComponent<Explosives.IslandFoliage>();
+            gameObject.AddComponent<Surfaces.DecalReceivers>();
+            gameObject.AddComponent<Surfaces.FootstepSurfaces>();
 
             gameObject.AddComponent<Flares.FlareShop>();
             AddTelemetry();

@@ -1,5 +1,4 @@
 using System;
-using BoomLagoon.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 using System.Collections;
-using BoomLagoon.Core;
 using UnityEngine;
 
 namespace BoomLagoon.Explosives;

@@ -1,7 +1,6 @@
 using System.Collections;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using BoomLagoon.Audio;
 
 namespace BoomLagoon.Explosives;
 
@@ -38,13 +37,13 @@ public class BomberManager : LagoonSceneComponent
 
         // Checked first so a reload doesn't add a second fade.
         if (root.GetComponent<BomberFade>() == null)
-            root.gameObject.AddComponent<BomberFade>().Init(RaidKit.FadeMaterial, standby: true);
+            root.gameObject.AddComponent<BomberFade>().Init(RaidKit.FadeMaterial, visible: true);
 
         // An existing BomberRaid is reused and only initialized again.
         var raid = root.GetComponent<BomberRaid>();
         if (raid == null) raid = root.gameObject.AddComponent<BomberRaid>();
         raid.Init(root.GetComponent<Animation>(), plane, bomb, sirenSource,
-            friendlyFire: false, spawnParent: root.parent);
+            kit: false, impactParent: root.parent);
     }
 
     private static Transform FindByName(Scene scene, string name)

@@ -1190,7 +1190,7 @@ namespace BoomLagoon.Explosives
             else if (_hidden && _smoothFor >= SettleSeconds)
             {
                 _hidden = false;
-                _fade.FadeIn(ManeuverFadeSeconds);
+                _fade.FadeIn(ManeuverFadeSeconds, 0f);
             }
 
             // The velocity only follows motion that agreed with the straight line, so the ghost

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Reflection;
-using BoomLagoon.Core;
 using FishNet.Object;
 using HarmonyLib;
 using UnityEngine;
