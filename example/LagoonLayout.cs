@@ -103,7 +103,8 @@ namespace BoomLagoon.Example
             return root.transform;
         }
 
-        // The baked shop: purchasables whose asset the bundle lost, and the seller's marker.
+        // The baked shop: purchasables whose asset the bundle lost, and the seller's marker. The hot dog stand came on
+        // the default layer with a lost model left as a null in its outline list.
         public static void AddShop(Transform holder)
         {
             var shop = new GameObject("Shop").transform;
@@ -111,8 +112,12 @@ namespace BoomLagoon.Example
             shop.localPosition = new Vector3(-30f, 1f, 0f);
             Child(shop, "Pistol (Purchasable)").AddComponent<ItemPurchasable>();
             Child(shop, "Dynamite (Purchasable)").AddComponent<ItemPurchasable>();
-            Child(shop, "Hot Dog (Purchasable)").AddComponent<BoatBaitPurchase>();
-            Child(shop, "Big Motor (Purchasable)").AddComponent<MotorPurchasable>();
+            GameObject hotDog = Child(shop, "Hot Dog (Purchasable)");
+            hotDog.AddComponent<BoxCollider>().isTrigger = true;
+            Transform model = Box(hotDog.transform, "HotDogModel", Vector3.zero, new Vector3(0.3f, 0.2f, 0.1f));
+            typeof(Interactable).GetField("_modelsToOutline", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(hotDog.AddComponent<BoatBaitPurchase>(), new[] { model.gameObject, null });
+            Child(shop, "BigMotor (Purchasable)").AddComponent<MotorPurchasable>();
             Child(shop, "GunShopSeller");
         }
 

@@ -1,3 +1,6 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 
 namespace BoomLagoon.MapLoaderFixes
@@ -8,13 +11,17 @@ namespace BoomLagoon.MapLoaderFixes
     /// </summary>
     internal static class BakedInteractableRepair
     {
-        public static void RestoreInteractionLayer(GameObject go)
-        {
-        }
+        private static readonly FieldInfo ModelsToOutline = AccessTools.Field(typeof(Interactable), "_modelsToOutline");
+
+        public static void RestoreInteractionLayer(GameObject go) => go.layer = GameInfo.InteractableLayer;
 
         public static bool PruneOutlineList(Purchasable purchasable)
         {
-            return false;
+            var models = (GameObject[])ModelsToOutline.GetValue(purchasable);
+            var kept = Array.FindAll(models, m => m != null);
+            if (kept.Length == models.Length) return false;
+            ModelsToOutline.SetValue(purchasable, kept);
+            return true;
         }
     }
 }
