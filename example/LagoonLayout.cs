@@ -32,6 +32,34 @@ namespace BoomLagoon.Example
             SceneManager.RegisterSceneBuilder(SceneName, -1, () => Dress(new GameObject("IslandHolder").transform));
         }
 
+        static bool _kitRegistered;
+
+        /// <summary>The raid kit's bundle (art not held here): a placeholder file beside the plugin holding a bomber, a
+        /// mushroom cloud, a siren and the fade material.</summary>
+        public static void RegisterRaidKit()
+        {
+            string bundle = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "RaidKit", "boomlagoon_raidkit");
+            Directory.CreateDirectory(Path.GetDirectoryName(bundle));
+            if (!File.Exists(bundle)) File.WriteAllBytes(bundle, new byte[0]);
+            if (_kitRegistered) return;
+            _kitRegistered = true;
+            Transform kit = GameObject.CreatePrefab("RaidKit").transform;
+            AddBomber(kit);
+            GameObject cloud = Child(kit, "MushroomCloud");
+            cloud.AddComponent<ParticleSystem>();
+            cloud.SetActive(false);
+            var fade = new Material(Shader.Find(GameHost.LitShaderName)) { name = "M_BomberFade" };
+            fade.SetColor(Shader.PropertyToID("_BaseColor"), Color.white);
+            var assets = new List<UnityEngine.Object> { fade };
+            foreach (Transform part in new List<Transform>(kit.GetComponentsInChildren<Transform>(true)))
+                if (part.parent == kit)
+                {
+                    UnityEngine.Object.MakePrefab(part.gameObject);
+                    assets.Add(part.gameObject);
+                }
+            AssetBundle.Register(bundle, assets.ToArray());
+        }
+
         /// <summary>Travels the session to the lagoon through the map loader and runs frames until it is in.</summary>
         public static Scene Travel(Action<Transform> dress = null)
         {
@@ -54,6 +82,7 @@ namespace BoomLagoon.Example
             AddWildlife(holder);
             AddRamp(holder);
             AddGreenery(holder);
+            AddSurfaces(holder);
         }
 
         // The FatManBomb on its stand, and the mushroom cloud beside it (shown by the blast).
@@ -63,7 +92,7 @@ namespace BoomLagoon.Example
             bomb.gameObject.AddComponent<BoxCollider>().size = Vector3.one;
             var cloud = new GameObject("MushroomCloud");
             cloud.transform.SetParent(holder, false);
-            cloud.transform.localPosition = new Vector3(0f, 0f, 8f);
+            cloud.transform.localPosition = new Vector3(0f, 5f, 0f);
             cloud.AddComponent<ParticleSystem>();
             cloud.SetActive(false);
             return bomb;
@@ -99,7 +128,9 @@ namespace BoomLagoon.Example
             var siren = new GameObject("AirRaidSiren");
             siren.transform.SetParent(holder, false);
             siren.transform.localPosition = new Vector3(10f, 5f, 10f);
-            siren.AddComponent<AudioSource>().clip = AudioClip.Create("AirRaidSiren", 44100 * 8, 1, 44100, false);
+            var source = siren.AddComponent<AudioSource>();
+            source.playOnAwake = false;
+            source.clip = AudioClip.Create("AirRaidSiren", 44100 * 8, 1, 44100, false);
             return root.transform;
         }
 
@@ -132,23 +163,40 @@ namespace BoomLagoon.Example
                 zone.AddComponent<BoxCollider>().size = new Vector3(8f, 1f, 8f);
             }
             var birds = Child(holder, "BirdSpawners").transform;
-            Child(birds, "SeagullSpawner").transform.localPosition = new Vector3(0f, 15f, -10f);
+            Child(birds, "SeagullSpawner").transform.localPosition = new Vector3(0f, 20f, -110f);
         }
 
         // A ramp with its boost pad.
         public static Transform AddRamp(Transform holder)
         {
+            Box(holder, "Ramp", new Vector3(0f, 1f, -54f), new Vector3(8f, 0.5f, 8f));
             Transform pad = Box(holder, "BoostPad", new Vector3(0f, 0f, -60f), new Vector3(8f, 1f, 4f));
             pad.gameObject.AddComponent<BoxCollider>().isTrigger = true;
             return pad;
         }
 
+        // The ground, the piers and a military box, named as the meshes that have their own footstep sounds.
+        public static void AddSurfaces(Transform holder)
+        {
+            Box(holder, "LagoonTerrain", new Vector3(0f, -0.5f, 0f), new Vector3(160f, 1f, 160f));
+            Box(holder, "Pier", new Vector3(-40f, 0.5f, -20f), new Vector3(3f, 0.5f, 20f));
+            Box(holder, "Pier (1)", new Vector3(40f, 0.5f, -20f), new Vector3(3f, 0.5f, 20f));
+            Box(holder, "MilitaryBox", new Vector3(-28f, 1.5f, 4f), new Vector3(1.5f, 1f, 1f));
+        }
+
         // Palm leaves and foliage that a blast takes away, and the sand it scorches.
         public static void AddGreenery(Transform holder)
         {
-            Box(holder, "Sand", new Vector3(0f, 0f, 0f), new Vector3(120f, 1f, 120f));
+            Transform sand = Box(holder, "Sand", new Vector3(0f, 0f, 0f), new Vector3(120f, 1f, 120f));
+            var palette = new Texture2D(2, 1) { name = "IslandPalette" };
+            palette.SetPixels(new[] { new Color(0.2f, 0.7f, 0.2f), new Color(0.85f, 0.75f, 0.5f) });
+            palette.Apply();
+            sand.GetComponent<MeshRenderer>().sharedMaterial.SetTexture(Shader.PropertyToID("_Colors"), palette);
             Box(holder, "PalmLeafs", new Vector3(12f, 8f, -6f), new Vector3(4f, 1f, 4f));
             Box(holder, "Foliage", new Vector3(-14f, 1f, 9f), new Vector3(3f, 1f, 3f));
+            var grass = new DecorationManager.DecorationType { InstanceName = "LagoonGrass", Mesh = new Mesh { name = "Grass" } };
+            for (int i = 0; i < 8; i++) grass.Positions.Add(new Vector3(4f * i - 16f, 0.5f, 12f));
+            Child(holder, "Decorations").AddComponent<DecorationManager>().DecorationTypes = new[] { grass };
         }
 
         public static GameObject Child(Transform parent, string name)

@@ -1,3 +1,5 @@
+using System;
+using BoomLagoon.Save;
 using UnityEngine;
 
 namespace BoomLagoon.MapLoaderFixes
@@ -8,9 +10,42 @@ namespace BoomLagoon.MapLoaderFixes
     /// </summary>
     public class CurrentIslandSync : MonoBehaviour
     {
+        private const string LagoonMapId = "tournament_lagoon";
+
+        private ServerSave _seen;
+        private bool _pending;
+
         public static bool IsLagoonIndex(byte index)
+            => TryGetLagoonIndex(out byte lagoon) && lagoon == index;
+
+        private static bool TryGetLagoonIndex(out byte index)
         {
+            foreach (CustomIslands.Entry e in CustomIslands.All)
+            {
+                if (!string.Equals(e.Id, LagoonMapId, StringComparison.OrdinalIgnoreCase)) continue;
+                index = e.Index;
+                return true;
+            }
+            index = 0;
             return false;
+        }
+
+        // A save recorded on the lagoon under an older index waits until the map loader has registered it.
+        private void Update()
+        {
+            ServerSave save = SaveManager.CurServerSave;
+            if (save != _seen)
+            {
+                _seen = save;
+                _pending = save != null && LagoonSaveStore.ReadActiveMapId(save) == LagoonMapId;
+            }
+            if (!_pending || !TryGetLagoonIndex(out byte lagoon)) return;
+
+            _pending = false;
+            if (save.CurIsland == lagoon) return;
+            Plugin.Log?.LogInfo(
+                $"[Save] The save was made on the lagoon as island {save.CurIsland}; its index is now {lagoon}.");
+            OnlineIslandManager.CurIsland = lagoon;
         }
     }
 }

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace BoomLagoon.Save
 {
     /// <summary>
@@ -6,8 +8,20 @@ namespace BoomLagoon.Save
     /// </summary>
     internal static class LagoonSaveStore
     {
-        public static void WriteActiveMapId(object save, string mapId)
+        private static string PathFor(ServerSave save)
+            => Path.ChangeExtension(SaveManager.ServerSavePath(save.Name), ".boomlagoon");
+
+        public static void WriteActiveMapId(ServerSave save, string mapId)
         {
+            string path = PathFor(save);
+            if (mapId == null) File.Delete(path);
+            else File.WriteAllText(path, mapId);
+        }
+
+        public static string ReadActiveMapId(ServerSave save)
+        {
+            string path = PathFor(save);
+            return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
         }
     }
 }

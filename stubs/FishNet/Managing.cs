@@ -2,7 +2,8 @@
 // Stand-in-only: NetworkManager.StartHost() (server + own client, ClientId 0, IsLocalClient) initializes the
 // NetworkBehaviours of loaded scenes (OnStartNetwork, OnStartServer, OnStartClient) and of scenes loaded later, before
 // other sceneLoaded listeners. StartClientOfRemoteHost(): no server; own client (ClientId 1); scene behaviours
-// client-side only. Starting again first stops the running session (stop callbacks for every object).
+// client-side only. Starting again first stops the running session (stop callbacks for every object); objects this
+// process's own client owned are owned by its new client.
 // RemoteHost (client mode): Broadcast(msg) to this client's handlers; Received = what this client sent the server;
 // Spawn(go, ownedByThisClient); Sync(syncVar, value) = a change made by the host.
 // RemoteClient (host mode): Join() (OnRemoteConnectionState Started, then OnAuthenticationResult true); Received = what
@@ -142,6 +143,7 @@ namespace FishNet.Managing
             }
             var nm = Current;
             nm.Setup();
+            var own = new HashSet<NetworkObject>(nm._spawned.Where(n => n != null && n.Owner.IsLocalClient));
             nm.Stop();
             SceneManager.sceneLoaded -= nm.OnSceneLoaded;
             SceneManager.sceneLoaded += nm.OnSceneLoaded;
@@ -153,7 +155,7 @@ namespace FishNet.Managing
             nm.ClientManager.Begin(host ? nm.HostClient : new NetworkConnection(nm.NextClientId++, true) { Connected = true, IsAuthenticated = true });
             if (host) nm.ServerManager.Connect(nm.HostClient, null);
             foreach (var nb in FindObjectsByType<NetworkBehaviour>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                nm.InitializeSceneBehaviour(nb);
+                nm.InitializeSceneBehaviour(nb, own);
             return nm;
         }
 
@@ -165,11 +167,12 @@ namespace FishNet.Managing
                         InitializeSceneBehaviour(nb);
         }
 
-        private void InitializeSceneBehaviour(NetworkBehaviour nb)
+        private void InitializeSceneBehaviour(NetworkBehaviour nb, HashSet<NetworkObject> ownedByThisClient = null)
         {
             if (nb == null || nb.IsSpawned) return;
             var nob = NetworkObject.FindFor(nb.transform) ?? nb.gameObject.AddComponent<NetworkObject>();
-            if (!nob.IsSpawned) Initialize(nob, null, IsServerStarted, IsClientStarted);
+            var owner = ownedByThisClient != null && ownedByThisClient.Contains(nob) ? ClientManager.Connection : null;
+            if (!nob.IsSpawned) Initialize(nob, owner, IsServerStarted, IsClientStarted);
         }
 
         internal static NetworkObject NobOf(GameObject go) => go.GetComponent<NetworkObject>() ?? go.AddComponent<NetworkObject>();

@@ -58,6 +58,26 @@ public class PlayerHolding : MonoBehaviour
         if (item.Rig != null)
             item.Rig.isKinematic = true;
     }
+
+    // Sets the held item down where it is, or throws it.
+    public void DropHeldItem(bool thrown)
+    {
+        Item item = HeldItem;
+        if (item == null)
+            return;
+        HeldItem = null;
+        item.SetSyncedHolder(null, thrown);
+    }
+
+    // Picks a loose item up into empty hands.
+    public bool PickUp(Item item)
+    {
+        if (HeldItem != null || item == null || item.SyncedHolder != null)
+            return false;
+        item.SetSyncedHolder(GetComponent<Player>(), false);
+        SetHeldItem(item);
+        return true;
+    }
 }
 
 public class PlayerInventory : MonoBehaviour
