@@ -30,7 +30,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
@@ -46,7 +46,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
-        public string Location { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         internal Type Type;
 
@@ -55,7 +54,6 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string GameRootPath { get; internal set; }
         public static string BepInExRootPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
         public static string PluginPath { get; internal set; }
@@ -67,13 +65,10 @@ namespace BepInEx
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException("Can't create an instance of " + GetType() + " because it has no BepInPlugin attribute.");
-            Info = Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info) ? info
-                : new PluginInfo { Metadata = metadata, Type = GetType(), Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath ?? "", metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -91,7 +86,6 @@ namespace BepInEx.Bootstrap
         // Stand-in only: BepInEx's preloader sets these paths from the game's folder before the game starts.
         public static void Initialize(string gameRootPath, string pluginPath)
         {
-            Paths.GameRootPath = gameRootPath;
             Paths.BepInExRootPath = Path.Combine(gameRootPath, "BepInEx");
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
             Paths.PluginPath = pluginPath;
@@ -118,7 +112,7 @@ namespace BepInEx.Bootstrap
                     if (metadata == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                     found[metadata.GUID] = new PluginInfo
                     {
-                        Metadata = metadata, Type = type, Location = file,
+                        Metadata = metadata, Type = type,
                         Dependencies = type.GetCustomAttributes<BepInDependency>().ToArray(),
                     };
                 }

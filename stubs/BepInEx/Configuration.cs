@@ -11,16 +11,13 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;
@@ -43,16 +40,14 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
@@ -72,26 +67,17 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, Type settingType, object defaultValue, ConfigDescription description)
         {
             ConfigFile = configFile;
-            Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription("");
         }
 
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
@@ -119,13 +105,11 @@ namespace BepInEx.Configuration
     {
         T _value;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+        internal ConfigEntry(ConfigFile configFile, T defaultValue, ConfigDescription description)
+            : base(configFile, typeof(T), defaultValue, description)
         {
             _value = (T)ClampValue(defaultValue);
         }
-
-        public event EventHandler SettingChanged;
 
         public T Value
         {
@@ -135,8 +119,7 @@ namespace BepInEx.Configuration
                 value = (T)ClampValue(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.Save();
             }
         }
 
@@ -164,8 +147,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -175,14 +156,14 @@ namespace BepInEx.Configuration
             var definition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(definition, out var existing))
                 return existing as ConfigEntry<T> ?? throw new ArgumentException("The setting " + definition + " is already bound with another type.");
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             _entries[definition] = entry;
             if (_orphans.TryGetValue(definition, out string text))
             {
                 entry.SetSerializedValue(text);
                 _orphans.Remove(definition);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -224,12 +205,6 @@ namespace BepInEx.Configuration
             string dir = Path.GetDirectoryName(ConfigFilePath);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.WriteAllText(ConfigFilePath, sb.ToString());
-        }
-
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
         }
 
         internal static string Write(object value) => value switch

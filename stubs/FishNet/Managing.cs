@@ -1,15 +1,14 @@
 // Stand-in for FishNet (FishNet, FishNet.Managing.*): this process as host, or as a client of a host the run plays.
 // Stand-in-only: NetworkManager.StartHost() (server + own client, ClientId 0, IsLocalClient) initializes the
-// NetworkBehaviours of loaded scenes (OnStartNetwork, OnStartServer, OnStartClient) and of scenes loaded later, before
-// other sceneLoaded listeners. StartClientOfRemoteHost(): no server; own client (ClientId 1); scene behaviours
-// client-side only. Starting again first stops the running session (stop callbacks for every object); objects this
+// NetworkBehaviours of loaded scenes (OnStartServer, OnStartClient) and of scenes loaded later, before other
+// sceneLoaded listeners. StartClientOfRemoteHost(): no server; own client (ClientId 1); scene behaviours
+// client-side only. Starting again first stops the running session (every object deinitialized); objects this
 // process's own client owned are owned by its new client.
-// RemoteHost (client mode): Broadcast(msg) to this client's handlers; Received = what this client sent the server;
-// Spawn(go, ownedByThisClient); Sync(syncVar, value) = a change made by the host.
-// RemoteClient (host mode): Join() (OnRemoteConnectionState Started, then OnAuthenticationResult true); Received = what
-// the server sent it; Broadcast(msg) to the server's handlers; Leave().
-// Broadcasts are delivered at once, inside the sending call; handler exceptions are logged. With requireAuthenticated
-// a connection not yet authenticated gets nothing, as in FishNet.
+// RemoteHost (client mode): Broadcast(msg) to this client's handlers; Received = what this client sent the server.
+// RemoteClient (host mode): Join() (OnAuthenticationResult true); Received = what the server sent it; Broadcast(msg)
+// to the server's handlers; Leave().
+// Broadcasts are delivered at once, inside the sending call; handler exceptions are logged. A connection not yet
+// authenticated gets nothing, as in FishNet.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +19,6 @@ using FishNet.Managing.Client;
 using FishNet.Managing.Server;
 using FishNet.Managing.Timing;
 using FishNet.Object;
-using FishNet.Object.Synchronizing;
 using FishNet.Transporting;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -33,7 +31,6 @@ namespace FishNet
         public static ServerManager ServerManager => NetworkManager != null ? NetworkManager.ServerManager : null;
         public static ClientManager ClientManager => NetworkManager != null ? NetworkManager.ClientManager : null;
         public static TimeManager TimeManager => NetworkManager != null ? NetworkManager.TimeManager : null;
-        public static bool IsServerStarted => NetworkManager != null && NetworkManager.IsServerStarted;
         public static bool IsClientStarted => NetworkManager != null && NetworkManager.IsClientStarted;
     }
 
@@ -41,16 +38,8 @@ namespace FishNet
     {
         public static List<object> Received { get; } = new List<object>();
 
-        public static void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast =>
-            Client().ClientManager.Receive(message, channel);
-
-        public static void Spawn(GameObject go, bool ownedByThisClient = false)
-        {
-            var nm = Client();
-            nm.Initialize(NetworkManager.NobOf(go), ownedByThisClient ? nm.ClientManager.Connection : nm.HostClient, false, true);
-        }
-
-        public static void Sync<T>(SyncVar<T> syncVar, T value) => syncVar.Change(value, false, true);
+        public static void Broadcast<T>(T message) where T : struct, IBroadcast =>
+            Client().ClientManager.Receive(message);
 
         internal static void Add(Dictionary<Type, Delegate> handlers, Type type, Delegate handler, bool add) =>
             handlers[type] = add ? Delegate.Combine(handlers.TryGetValue(type, out var d) ? d : null, handler) : Delegate.Remove(handlers.TryGetValue(type, out var e) ? e : null, handler);
@@ -92,9 +81,9 @@ namespace FishNet
             return client;
         }
 
-        public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast
+        public void Broadcast<T>(T message) where T : struct, IBroadcast
         {
-            if (Connection.IsActive) NetworkManager.Current.ServerManager.Receive(Connection, message, channel);
+            if (Connection.IsActive) NetworkManager.Current.ServerManager.Receive(Connection, message);
         }
 
         public void Leave() => NetworkManager.Current?.ServerManager.Disconnect(Connection);
@@ -193,26 +182,17 @@ namespace FishNet.Managing
             nob.IsServerInitialized = asServer;
             if (asServer)
                 foreach (var nb in nob.Behaviours)
-                {
-                    Call(nb.OnStartNetwork);
                     Call(nb.OnStartServer);
-                }
             if (!asClient) return;
             nob.IsClientInitialized = true;
             foreach (var nb in nob.Behaviours)
-            {
-                if (!asServer) Call(nb.OnStartNetwork);
                 Call(nb.OnStartClient);
-            }
         }
 
         internal static void Deinitialize(NetworkObject nob)
         {
             if (!nob.IsSpawned) return;
             nob.IsDeinitializing = true;
-            if (nob.IsServerInitialized) nob.Behaviours.ForEach(nb => Call(nb.OnStopServer));
-            if (nob.IsClientInitialized) nob.Behaviours.ForEach(nb => Call(nb.OnStopClient));
-            nob.Behaviours.ForEach(nb => Call(nb.OnStopNetwork));
             nob.IsServerInitialized = nob.IsClientInitialized = nob.IsSpawned = false;
             Current?._spawned.Remove(nob);
         }
@@ -249,7 +229,6 @@ namespace FishNet.Managing.Server
 
         public bool Started { get; internal set; }
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
-        public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
         public event Action<NetworkConnection, bool> OnAuthenticationResult;
 
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null)
@@ -267,28 +246,28 @@ namespace FishNet.Managing.Server
             Destroy(go);
         }
 
-        public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler, bool requireAuthentication = true) where T : struct, IBroadcast =>
+        public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler) where T : struct, IBroadcast =>
             RemoteHost.Add(_handlers, typeof(T), handler, true);
 
         public void UnregisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler) where T : struct, IBroadcast =>
             RemoteHost.Add(_handlers, typeof(T), handler, false);
 
-        public void Broadcast<T>(T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast
+        public void Broadcast<T>(T message) where T : struct, IBroadcast
         {
             if (!Started) Debug.LogWarning($"Cannot send broadcast {typeof(T).Name}: the server is not active.");
-            foreach (var conn in Clients.Values.ToList()) Broadcast(conn, message, requireAuthenticated, channel);
+            foreach (var conn in Clients.Values.ToList()) Broadcast(conn, message);
         }
 
-        public void Broadcast<T>(NetworkConnection connection, T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast
+        public void Broadcast<T>(NetworkConnection connection, T message) where T : struct, IBroadcast
         {
-            if (!Started || connection == null || !connection.IsActive || (requireAuthenticated && !connection.IsAuthenticated)) return;
-            if (connection.IsLocalClient) NetworkManager.ClientManager.Receive(message, channel);
+            if (!Started || connection == null || !connection.IsActive || !connection.IsAuthenticated) return;
+            if (connection.IsLocalClient) NetworkManager.ClientManager.Receive(message);
             else if (_remote.TryGetValue(connection, out var client)) client.Received.Add(message);
         }
 
-        internal void Receive<T>(NetworkConnection from, T message, Channel channel)
+        internal void Receive<T>(NetworkConnection from, T message)
         {
-            if (Started) RemoteHost.Deliver(_handlers, typeof(T), from, message, channel);
+            if (Started) RemoteHost.Deliver(_handlers, typeof(T), from, message, Channel.Reliable);
         }
 
         internal void Connect(NetworkConnection conn, RemoteClient client)
@@ -296,7 +275,6 @@ namespace FishNet.Managing.Server
             conn.Connected = true;
             Clients[conn.ClientId] = conn;
             if (client != null) _remote[conn] = client;
-            OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs { ConnectionState = RemoteConnectionState.Started, ConnectionId = conn.ClientId });
             conn.IsAuthenticated = true;
             OnAuthenticationResult?.Invoke(conn, true);
         }
@@ -306,7 +284,6 @@ namespace FishNet.Managing.Server
             if (!Clients.Remove(conn.ClientId)) return;
             conn.Connected = false;
             _remote.Remove(conn);
-            OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs { ConnectionState = RemoteConnectionState.Stopped, ConnectionId = conn.ClientId });
         }
     }
 }
@@ -340,16 +317,16 @@ namespace FishNet.Managing.Client
 
         public void UnregisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast => RemoteHost.Add(_handlers, typeof(T), handler, false);
 
-        public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast
+        public void Broadcast<T>(T message) where T : struct, IBroadcast
         {
             if (!Started) Debug.LogWarning($"Cannot send broadcast {typeof(T).Name}: the client is not active.");
-            else if (NetworkManager.IsServerStarted) NetworkManager.ServerManager.Receive(Connection, message, channel);
+            else if (NetworkManager.IsServerStarted) NetworkManager.ServerManager.Receive(Connection, message);
             else RemoteHost.Received.Add(message);
         }
 
-        internal void Receive<T>(T message, Channel channel)
+        internal void Receive<T>(T message)
         {
-            if (Started) RemoteHost.Deliver(_handlers, typeof(T), message, channel);
+            if (Started) RemoteHost.Deliver(_handlers, typeof(T), message, Channel.Reliable);
         }
     }
 }

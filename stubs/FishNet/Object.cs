@@ -10,15 +10,7 @@ using UnityEngine;
 
 namespace FishNet.Transporting
 {
-    public enum Channel : byte { Reliable, Unreliable }
-    public enum RemoteConnectionState : byte { Stopped, Started }
-
-    public struct RemoteConnectionStateArgs
-    {
-        public RemoteConnectionState ConnectionState;
-        public int ConnectionId;
-        public int TransportIndex;
-    }
+    public enum Channel : byte { Reliable }
 }
 
 namespace FishNet.Broadcast
@@ -44,8 +36,6 @@ namespace FishNet.Connection
             ClientId = clientId;
             IsLocalClient = isLocalClient;
         }
-
-        public override string ToString() => $"Id [{ClientId}]" + (IsLocalClient ? " (local client)" : "");
     }
 }
 
@@ -111,7 +101,6 @@ namespace FishNet.Object
         public bool IsDeinitializing { get; internal set; }
         public bool IsDestroying { get; internal set; }
         public NetworkConnection Owner { get => _owner ?? NetworkManager.EmptyConnection; internal set => _owner = value; }
-        public bool IsOwner => IsClientInitialized && Owner.IsLocalClient;
 
         internal static NetworkObject FindFor(Transform t)
         {
@@ -147,17 +136,12 @@ namespace FishNet.Object
         public bool IsClientInitialized => _nob != null && _nob.IsClientInitialized;
         public bool IsDeinitializing => _nob != null && _nob.IsDeinitializing;
         public bool IsDestroying => _nob != null && _nob.IsDestroying;
-        public bool IsOwner => _nob != null && _nob.IsOwner;
         public NetworkConnection Owner => _nob != null ? _nob.Owner : NetworkManager.EmptyConnection;
 
-        public virtual void OnStartNetwork() { }
-        public virtual void OnStopNetwork() { }
         public virtual void OnStartServer() { }
-        public virtual void OnStopServer() { }
         public virtual void OnStartClient() { }
-        public virtual void OnStopClient() { }
 
-        public void Spawn(GameObject go, NetworkConnection ownerConnection = null) => InstanceFinder.ServerManager?.Spawn(go, ownerConnection);
+        public void Spawn(GameObject go) => InstanceFinder.ServerManager?.Spawn(go);
         public void Despawn() => InstanceFinder.ServerManager?.Despawn(NetworkObject?.gameObject);
 
         // Binds this behaviour's SyncVars to it (a SyncVar still shared with another object gets its own copy).

@@ -79,7 +79,7 @@ namespace HTFMapLoader
                 IslandInfo[] infos = manager.IslandInfos ?? new IslandInfo[0];
                 map.Index = (byte)Math.Max(infos.Length, IslandManager.GameIslandCount);
                 Array.Resize(ref infos, map.Index + 1);
-                infos[map.Index] = new IslandInfo { Name = map.Name, SceneName = map.Scene, IslandPosition = map.Position };
+                infos[map.Index] = new IslandInfo { SceneName = map.Scene, IslandPosition = map.Position };
                 manager.IslandInfos = infos;
                 _maps.Add(map);
                 CreateSpawner(map, manager.gameObject.scene);
@@ -120,7 +120,7 @@ namespace HTFMapLoader
                 {
                     IslandInfo[] infos = manager.IslandInfos;
                     if (infos.Length <= map.Index) Array.Resize(ref infos, map.Index + 1);
-                    infos[map.Index] = new IslandInfo { Name = map.Name, SceneName = map.Scene, IslandPosition = map.Position };
+                    infos[map.Index] = new IslandInfo { SceneName = map.Scene, IslandPosition = map.Position };
                     manager.IslandInfos = infos;
                     repaired++;
                 }
@@ -253,14 +253,12 @@ namespace HTFMapLoader
     public class MapPack
     {
         public string Id;
-        public string Name;
         public string Scene;
         public string Bundle;
         public string Folder;
         public Vector3 Position;
         public bool HasColor;
         public Color Color;
-        public string RadarIcon;
         public byte Index;
         internal GameObject Spawner;
         internal AssetBundle LoadedBundle;
@@ -283,10 +281,8 @@ namespace HTFMapLoader
             var map = new MapPack
             {
                 Id = (string)json["id"],
-                Name = (string)json["name"],
                 Scene = (string)(json["scene"] ?? json["sceneName"]),
                 Bundle = (string)(json["bundle"] ?? json["bundleFile"] ?? json["bundleName"]),
-                RadarIcon = (string)json["radarIcon"],
                 Folder = Path.GetDirectoryName(file)
             };
             if (string.IsNullOrEmpty(map.Id) || string.IsNullOrEmpty(map.Scene) || string.IsNullOrEmpty(map.Bundle))
@@ -294,7 +290,6 @@ namespace HTFMapLoader
                 error = "map.json needs \"id\", \"scene\" and \"bundle\"";
                 return null;
             }
-            map.Name = map.Name ?? map.Id;
             if (json["position"] is JArray p && p.Count == 3) map.Position = new Vector3((float)p[0], (float)p[1], (float)p[2]);
             string colour = (string)json["radarColor"];
             if (!string.IsNullOrWhiteSpace(colour) && ColorUtility.TryParseHtmlString(colour.Trim(), out Color c))

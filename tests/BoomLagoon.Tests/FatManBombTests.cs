@@ -34,6 +34,9 @@ namespace BoomLagoon.Tests
                 Assert.Single(client.Received.OfType<FatManBombManager.Detonation>());
                 var flash = Resources.FindObjectsOfTypeAll<ScreenFlash>().Single();
                 Assert.True(flash.enabled);
+                Engine.Step(1f / 30f);
+                Assert.Equal(Time.frameCount, GUI.LastDrawnFrame);
+                Assert.True(GUI.LastDrawnColor.a > 0f);
                 Assert.Contains(flash.GetComponents<AudioSource>(), s => s.isPlaying && s.loop);
                 Assert.False(bomb.Detonated);
 

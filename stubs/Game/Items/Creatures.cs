@@ -10,7 +10,6 @@ public class Creature : Item
 
     public readonly SyncVar<float> _cookness = new SyncVar<float>();
 
-    public int Hp => _hp;
     public int MaxHp => _maxHp;
     public bool IsDead => _hp <= 0;
     public float Cookness => _cookness.Value;

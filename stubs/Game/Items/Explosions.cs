@@ -38,9 +38,7 @@ public class Explosive : MonoBehaviour
     [SerializeField] private ExplosionInfo _info = new ExplosionInfo();
     private bool _hasExploded;
 
-    public ExplosionInfo Info => _info;
     public Player PlayerWhoForcedExplosion { get; private set; }
-    public bool HasExploded => _hasExploded;
 
     public void ServerForceExplosion(Player player)
     {

@@ -10,9 +10,7 @@ public enum ImpactSoundType
 {
     Default,
     Wood,
-    Metal,
-    Plastic,
-    Flesh
+    Plastic
 }
 
 [Serializable]
@@ -57,7 +55,6 @@ public class Item : NetworkBehaviour
     [SerializeField] private Vector3 _inventoryMeshPos;
     [SerializeField] private ImpactSoundType _impactSoundType;
     [SerializeField] private AudioClip _waterCollisionAudio;
-    [SerializeField] private Material[] _skins = new Material[0];
 
     public readonly SyncVar<byte> _curSkin = new SyncVar<byte>();
     public readonly SyncVar<Player> _syncedHolder = new SyncVar<Player>();
@@ -69,11 +66,7 @@ public class Item : NetworkBehaviour
     public Player LastPlayer { get; private set; }
     public byte CurSkin => _curSkin.Value;
     public Player SyncedHolder => _syncedHolder.Value;
-    public float ModelHeight => _modelHeight;
-    public float Buoyancy => _buoyancy;
-    public bool IgnoredBySeagulls => _ignoredBySeagulls;
     public HandTransforms HandTransformsRight => _handTransformsRight;
-    public HandTransforms HandTransformsLeft => _handTransformsLeft;
     public Vector3 HeldPos => _heldPos;
     public Vector3 HeldRot => _heldRot;
     public Vector3 DrawAnimStartPos => _drawAnimStartPos;
@@ -88,7 +81,6 @@ public class Item : NetworkBehaviour
     {
         Rig = GetComponent<Rigidbody>();
         Explosive = GetComponent<Explosive>();
-        _curSkin.OnChange += (prev, next, asServer) => ApplySkin(next);
     }
 
     public override void OnStartServer()
@@ -102,16 +94,6 @@ public class Item : NetworkBehaviour
     {
         base.OnStartClient();
         ItemManager.Add(this, _pickUpCollider, _worldColliders);
-        ApplySkin(_curSkin.Value);
-    }
-
-    private void ApplySkin(byte skin)
-    {
-        if (skin >= _skins.Length || _skins[skin] == null)
-            return;
-        foreach (var r in _renderers)
-            if (r != null)
-                r.sharedMaterial = _skins[skin];
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

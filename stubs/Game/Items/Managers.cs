@@ -6,8 +6,7 @@ using UnityEngine;
 
 public enum Currency
 {
-    Credits,
-    Tokens
+    Credits
 }
 
 public static class MoneyManager
@@ -126,11 +125,7 @@ public class ParticleManager : MonoBehaviour
 
 public enum ProjectileType
 {
-    Pistol,
-    Smg,
-    Shotgun,
-    SniperRifle,
-    AssaultRifle
+    SniperRifle
 }
 
 public class Projectile
@@ -147,7 +142,7 @@ public class Projectile
 
 public static class ProjectileManager
 {
-    private static readonly int[] Damages = { 20, 15, 12, 80, 25 };
+    private static readonly int[] Damages = { 80 };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Hit(Projectile projectile, ProjectileType type, RaycastHit hit)

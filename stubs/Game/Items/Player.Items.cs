@@ -29,14 +29,9 @@ public partial class Player : NetworkBehaviour
 
 public class PlayerHands : MonoBehaviour
 {
-    public int PendingPickupId { get; private set; } = -1;
-
     public void PrepareForItemPickup(byte itemId)
     {
-        PendingPickupId = itemId;
     }
-
-    internal void PickedUp() => PendingPickupId = -1;
 }
 
 public class PlayerHolding : MonoBehaviour
@@ -51,7 +46,6 @@ public class PlayerHolding : MonoBehaviour
         HeldItem = item;
         if (item == null)
             return;
-        GetComponent<Player>().Hands.PickedUp();
         item.transform.SetParent(transform, false);
         item.transform.localPosition = HandOffset + item.HeldPos;
         item.transform.localRotation = Quaternion.Euler(item.HeldRot);
@@ -84,8 +78,6 @@ public class PlayerInventory : MonoBehaviour
 {
     public const int Slots = 4;
     private readonly List<Item> _items = new List<Item>();
-
-    public IReadOnlyList<Item> Items => _items;
 
     public bool ServerTryStoreHeldItem(Item item)
     {

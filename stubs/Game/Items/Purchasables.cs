@@ -47,19 +47,7 @@ public class Purchasable : Interactable
     [SerializeField] protected int _customCost;
     [SerializeField] protected Currency _customCurrency;
 
-    protected virtual int Cost => _customCost;
-
-    protected bool TryPay(Player player, Object bought)
-    {
-        if (!MoneyManager.CanAfford(Cost, _customCurrency))
-        {
-            CantBuyEffects();
-            return false;
-        }
-        MoneyManager.RemoveMoney(Cost, player, _customCurrency);
-        Debug.Log($"[Purchasable] '{name}': bought '{bought.name}' for {Cost} {_customCurrency}.");
-        return true;
-    }
+    protected int Cost => _customCost;
 
     public virtual void CantBuyEffects()
     {
@@ -70,69 +58,24 @@ public class Purchasable : Interactable
 public class ItemPurchasable : Purchasable
 {
     [SerializeField] private Item _itemToPurchase;
-
-    protected override int Cost => _customCost > 0 ? _customCost : _itemToPurchase != null ? _itemToPurchase.Price : 0;
-
-    public override void Hover()
-    {
-        if (_itemToPurchase != null)
-            _hoverString = $"{_itemToPurchase.GetName()}\n${Cost}\n{SpriteManager.GetPickUpInput()}";
-        base.Hover();
-    }
-
-    public override void Interact(Player player)
-    {
-        base.Interact(player);
-        if (_itemToPurchase == null || Server.Instance == null)
-            return;
-        if (!MoneyManager.CanAfford(Cost, _customCurrency))
-        {
-            CantBuyEffects();
-            return;
-        }
-        player.Hands.PrepareForItemPickup(_itemToPurchase.ID);
-        Server.Instance.BuyItem(_itemToPurchase.ID, player, player.Holding.HeldItem, transform.position, transform.rotation, false);
-    }
 }
 
 public class Bait : ScriptableObject
 {
-    public string BaitName;
-    public int Price;
 }
 
 public class AttachmentInfo : ScriptableObject
 {
-    public string AttachmentName;
-    public int Price;
 }
 
 public class BoatBaitPurchase : Purchasable
 {
     [SerializeField] private Bait _bait;
-
-    protected override int Cost => _customCost > 0 ? _customCost : _bait != null ? _bait.Price : 0;
-
-    public override void Interact(Player player)
-    {
-        base.Interact(player);
-        if (_bait != null)
-            TryPay(player, _bait);
-    }
 }
 
 public class Sharpness : Purchasable
 {
     [SerializeField] private AttachmentInfo _info;
-
-    protected override int Cost => _customCost > 0 ? _customCost : _info != null ? _info.Price : 0;
-
-    public override void Interact(Player player)
-    {
-        base.Interact(player);
-        if (_info != null)
-            TryPay(player, _info);
-    }
 }
 
 public class MotorPurchasable : Purchasable
@@ -145,31 +88,11 @@ public class MotorPurchasable : Purchasable
         _hoverString = $"{_motorNameLocalized?.GetLocalizedString()}\n${Cost}";
         base.Hover();
     }
-
-    public override void Interact(Player player)
-    {
-        base.Interact(player);
-        if (_motorNameLocalized != null)
-            TryPay(player, this);
-    }
 }
 
 public class BoatRadarPurchasable : Purchasable
 {
     [SerializeField] private LocalizedString _radarNameLocalized;
-
-    public override void Hover()
-    {
-        _hoverString = $"{_radarNameLocalized?.GetLocalizedString()}\n${Cost}";
-        base.Hover();
-    }
-
-    public override void Interact(Player player)
-    {
-        base.Interact(player);
-        if (_radarNameLocalized != null)
-            TryPay(player, this);
-    }
 }
 
 public class NPC : MonoBehaviour

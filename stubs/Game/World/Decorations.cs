@@ -13,7 +13,6 @@ public class DecorationManager : MonoBehaviour
     {
         public string InstanceName;
         public Mesh Mesh;
-        public Material Material;
         public List<Vector3> Positions = new List<Vector3>();
         public float Scale = 1f;
     }
@@ -34,7 +33,7 @@ public class DecorationManager : MonoBehaviour
                 if (batches.Count == 0 || batches[batches.Count - 1].Count == BatchSize) batches.Add(new List<Matrix4x4>());
                 batches[batches.Count - 1].Add(Matrix4x4.TRS(transform.TransformPoint(local), Quaternion.identity, Vector3.one * type.Scale));
             }
-            InstanceManager.AddBatches(type.InstanceName, type.Mesh, type.Material, batches);
+            InstanceManager.AddBatches(type.InstanceName, batches);
         }
         _batchesSplit = true;
     }
@@ -48,32 +47,23 @@ public class DecorationManager : MonoBehaviour
 
 public class InstanceManager : MonoBehaviour
 {
-    private class Entry
-    {
-        public Mesh Mesh;
-        public Material Material;
-        public List<List<Matrix4x4>> Batches;
-    }
+    private static readonly Dictionary<string, List<List<Matrix4x4>>> Entries = new Dictionary<string, List<List<Matrix4x4>>>();
 
-    private static readonly Dictionary<string, Entry> Entries = new Dictionary<string, Entry>();
-
-    public static void AddBatches(string name, Mesh mesh, Material material, List<List<Matrix4x4>> batches)
-        => Entries[name] = new Entry { Mesh = mesh, Material = material, Batches = batches };
+    public static void AddBatches(string name, List<List<Matrix4x4>> batches) => Entries[name] = batches;
 
     public static void RemoveBatches(string name) => Entries.Remove(name);
 
     public static void ReplaceBatches(string name, List<List<Matrix4x4>> batches, Material material)
     {
-        if (!Entries.TryGetValue(name, out Entry entry)) throw new KeyNotFoundException($"No instanced type named '{name}'.");
-        entry.Batches = batches ?? new List<List<Matrix4x4>>();
-        if (material != null) entry.Material = material;
+        if (!Entries.ContainsKey(name)) throw new KeyNotFoundException($"No instanced type named '{name}'.");
+        Entries[name] = batches ?? new List<List<Matrix4x4>>();
     }
 
     public static int InstanceCount(string name)
     {
-        if (!Entries.TryGetValue(name, out Entry entry)) throw new KeyNotFoundException($"No instanced type named '{name}'.");
+        if (!Entries.TryGetValue(name, out List<List<Matrix4x4>> batches)) throw new KeyNotFoundException($"No instanced type named '{name}'.");
         int count = 0;
-        foreach (List<Matrix4x4> batch in entry.Batches) count += batch.Count;
+        foreach (List<Matrix4x4> batch in batches) count += batch.Count;
         return count;
     }
 }

@@ -67,7 +67,6 @@ public static class GameHost
         Sprite ui = Sprite.Create(texture, new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 100f);
         ui.name = "Ui";
         Resources.Register("Sprites/Ui", ui);
-        Resources.Register("Shaders/Lit", Shader.Find(LitShaderName));
     }
 
     private static TMP_FontAsset Named(this TMP_FontAsset font, string name, Material material)

@@ -51,7 +51,6 @@ public class OnlineIslandManager : NetworkBehaviour
 [Serializable]
 public class IslandInfo
 {
-    public string Name;
     public string SceneName;
     public Vector3 IslandPosition;
 }
@@ -80,7 +79,6 @@ public class IslandManager : MonoBehaviour
             for (int i = 0; i < GameIslandCount; i++)
                 _islandInfos[i] = new IslandInfo
                 {
-                    Name = i == 0 ? "Spawn Island" : "Island " + i,
                     SceneName = "Island" + i,
                     IslandPosition = new Vector3(-2000f + 800f * i, 0f, 2000f)
                 };
@@ -157,39 +155,21 @@ public class Island : MonoBehaviour
     public static Island MiniIsland;
     public static Vector3 MiniPos;
 
-    public bool IsMini;
-
     public bool HasAppliedMiniPosition { get; private set; }
 
     private void Awake()
     {
-        if (IsMini) MiniIsland = this;
-        else CurIsland = this;
+        CurIsland = this;
         SpawnManager.FindSpawnPoints(this);
-    }
-
-    private void Start()
-    {
-        if (IsMini && !HasAppliedMiniPosition) ApplyMiniPosition(transform.position);
-    }
-
-    public void ApplyMiniPosition(Vector3 position)
-    {
-        transform.position = position;
-        MiniPos = position;
-        HasAppliedMiniPosition = true;
     }
 
     private void OnDestroy()
     {
         if (CurIsland == this) CurIsland = null;
-        if (MiniIsland == this) MiniIsland = null;
     }
 }
 
 public class IslandSpawner : MonoBehaviour
 {
     [SerializeField] private byte _islandIndex;
-
-    public byte IslandIndex => _islandIndex;
 }

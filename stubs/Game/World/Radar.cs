@@ -14,7 +14,6 @@ public class MapDot
     internal MapDot(Image dot) => _dot = dot;
 
     internal Image Dot => _dot;
-    public bool Visible => _dot != null && _dot.enabled;
 
     public void Hide()
     {
@@ -72,13 +71,6 @@ public class RadarUI : MonoBehaviour
             if (!_isOn || info == null) dot.Hide();
             else UpdateDot(dot, info.IslandPosition);
         }
-    }
-
-    public void SetOn(bool on)
-    {
-        _isOn = on;
-        if (on) return;
-        foreach (MapDot dot in _islandDots) dot?.Hide();
     }
 
     internal void ShowDot(MapDot dot, Vector3 worldPosition) => UpdateDot(dot, worldPosition);

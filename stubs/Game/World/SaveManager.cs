@@ -28,7 +28,6 @@ public class ServerSave
 
 public class SaveManager : MonoBehaviour
 {
-    public static SaveManager Instance { get; private set; }
     public static ServerSave CurServerSave { get; private set; }
     public static string SaveDirectory = Path.Combine(Directory.GetCurrentDirectory(), "Saves");
 
@@ -39,13 +38,6 @@ public class SaveManager : MonoBehaviour
         Formatting = Formatting.Indented,
         Converters = { new UnityMathConverter() }
     };
-
-    private void Awake() => Instance = this;
-
-    private void OnDestroy()
-    {
-        if (Instance == this) Instance = null;
-    }
 
     // Builds CurServerSave from the session (island progress and the loose world items) and writes it.
     [MethodImpl(MethodImplOptions.NoInlining)]

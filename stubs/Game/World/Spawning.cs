@@ -22,7 +22,7 @@ public class SpawnManager : MonoBehaviour
     {
         foreach (Transform t in island.GetComponentsInChildren<Transform>(true))
         {
-            if (t.name == MainSpawnPointName && !island.IsMini) _mainPlayerSpawnPoint = t;
+            if (t.name == MainSpawnPointName) _mainPlayerSpawnPoint = t;
             else if (t.name == MiniSpawnPointName) _miniPlayerSpawnPoint = t;
         }
     }

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1, BasedOnClipBounds = 2, BasedOnUserBounds = 3 }
+    public enum AnimationCullingType { AlwaysAnimate = 0 }
 
     public class AnimationClip : Object
     {
@@ -89,7 +89,6 @@ namespace UnityEngine
         public AnimationClip clip { get; }
         public string name { get; set; }
         public bool enabled { get; set; }
-        public float weight { get; set; }
         public WrapMode wrapMode { get; set; }
         public float time { get; set; }
         public float speed { get; set; } = 1f;
@@ -141,13 +140,6 @@ namespace UnityEngine
         public AnimationState this[string name] => States.Find(s => s.name == name);
         public bool isPlaying => States.Exists(s => s.enabled);
 
-        public void AddClip(AnimationClip clip, string newName)
-        {
-            if (clip == null || System.Array.IndexOf(_names, newName) >= 0) return;
-            _clips = new List<AnimationClip>(_clips) { clip }.ToArray();
-            _names = new List<string>(_names) { newName }.ToArray();
-        }
-
         public bool Play() => clip != null && Play(clip.name);
 
         public bool Play(string animation)
@@ -166,17 +158,7 @@ namespace UnityEngine
                 }
             if (!state.enabled) state.time = 0f;
             state.enabled = true;
-            state.weight = 1f;
             return true;
-        }
-
-        public void Stop()
-        {
-            foreach (var s in States)
-            {
-                s.enabled = false;
-                s.time = 0f;
-            }
         }
 
         public void Sample()

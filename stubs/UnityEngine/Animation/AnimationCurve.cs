@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
 
     public struct Keyframe
     {
@@ -40,24 +40,6 @@ namespace UnityEngine
                 _keys = new List<Keyframe>(value ?? new Keyframe[0]);
                 _keys.Sort((a, b) => a.time.CompareTo(b.time));
             }
-        }
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            if (_keys.Exists(k => k.time == key.time)) return -1;
-            int i = _keys.FindIndex(k => k.time > key.time);
-            if (i < 0) i = _keys.Count;
-            _keys.Insert(i, key);
-            return i;
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            float t = (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, t), new Keyframe(timeEnd, valueEnd, t, 0f));
         }
 
         public float Evaluate(float time)

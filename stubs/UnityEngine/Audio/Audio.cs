@@ -3,14 +3,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
-    {
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-    }
-
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; }
     }
 }
 
@@ -18,7 +12,7 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
     public enum AudioType { UNKNOWN = 0, AIFF = 2, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+    public enum AudioDataLoadState { Unloaded = 0, Loaded = 2 }
 
     public sealed class AudioClip : Object
     {
@@ -39,7 +33,6 @@ namespace UnityEngine
         }
 
         public bool SetData(float[] data, int offsetSamples) => Copy(data, offsetSamples, true);
-        public bool GetData(float[] data, int offsetSamples) => Copy(data, offsetSamples, false);
 
         private bool Copy(float[] data, int offsetSamples, bool write)
         {
@@ -72,17 +65,7 @@ namespace UnityEngine
         public bool bypassListenerEffects { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        // Stand-in-only: the last clip handed to PlayOneShot on this source, and its volume scale.
-        public AudioClip LastOneShotClip { get; private set; }
-        public float LastOneShotVolume { get; private set; }
-
         public bool isPlaying => isActiveAndEnabled && ((_playing && clip != null) || _oneShots.Length > 0);
-
-        public float time
-        {
-            get => _time;
-            set => _time = clip != null ? Mathf.Clamp(value, 0f, clip.length) : 0f;
-        }
 
         private bool CanPlay()
         {
@@ -109,8 +92,6 @@ namespace UnityEngine
         {
             if (clip == null) throw new System.NullReferenceException("The AudioClip passed to PlayOneShot is null.");
             if (!CanPlay()) return;
-            LastOneShotClip = clip;
-            LastOneShotVolume = volumeScale;
             _oneShots = new List<float>(_oneShots) { clip.length }.ToArray();
         }
 

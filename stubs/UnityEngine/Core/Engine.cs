@@ -8,7 +8,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Serialization;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -304,7 +303,7 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_Owner = owner, m_Root = routine };
+            var co = new Coroutine { m_Owner = owner };
             co.m_Stack.Add(routine);
             owner.m_Coroutines.Add(co);
             s_Coroutines.Add(co);
@@ -426,27 +425,12 @@ namespace UnityEngine
         public static double timeAsDouble => s_InFixed ? s_Fixed : s_Time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledTime => (float)s_Unscaled;
-        public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float realtimeSinceStartup => (float)s_Unscaled;
         public static double realtimeSinceStartupAsDouble => s_Unscaled;
-        public static float fixedTime => (float)s_Fixed;
-        public static double fixedTimeAsDouble => s_Fixed;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => s_TimeScale > 0f ? fixedDeltaTime / s_TimeScale : fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float smoothDeltaTime => s_Smooth;
-        public static float timeScale
-        {
-            get => s_TimeScale;
-            set
-            {
-                if (value < 0f) { Debug.LogError("Time.timeScale is out of range. The value cannot be negative."); return; }
-                s_TimeScale = value;
-            }
-        }
         public static int frameCount { get; private set; }
-        public static bool inFixedTimeStep => s_InFixed;
     }
 
     public class YieldInstruction { }
@@ -463,7 +447,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Root;
         internal readonly List<IEnumerator> m_Stack = new List<IEnumerator>(2);
         internal readonly List<Coroutine> m_Waiters = new List<Coroutine>();
         internal Engine.Wait m_Kind;
@@ -502,54 +485,16 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntil = -1; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
-        Action<AsyncOperation> m_Completed;
-
         public bool isDone { get; private set; }
-        public float progress { get; internal set; }
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
 
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) Invoke(value); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
-
-        // For the stand-ins: marks the operation done and raises completed.
+        // For the stand-ins: marks the operation done.
         internal void Complete()
         {
             if (isDone) return;
             isDone = true;
-            progress = 1f;
-            var c = m_Completed;
-            m_Completed = null;
-            Invoke(c);
-        }
-
-        void Invoke(Action<AsyncOperation> handlers)
-        {
-            if (handlers == null) return;
-            foreach (Action<AsyncOperation> h in handlers.GetInvocationList())
-            {
-                try { h(this); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
         }
     }
 }

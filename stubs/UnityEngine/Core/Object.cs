@@ -22,11 +22,11 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        None = 0,
+        DontSave = 52, HideAndDontSave = 61
     }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
     public class Object
@@ -58,7 +58,6 @@ namespace UnityEngine
         internal virtual string GetNameCore() => m_Name;
         internal virtual void SetNameCore(string value) => m_Name = value;
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_InstanceID;
 
         internal virtual void OnCloned(Object original) { }
 
@@ -124,24 +123,11 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)Instantiate((Object)original, position, rotation, parent);
 
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => Find(type, findObjectsInactive == FindObjectsInactive.Include, false).ToArray();
-        public static T[] FindObjectsByType<T>() where T : Object => FindAll<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include);
         public static T FindAnyObjectByType<T>() where T : Object => (T)FindFirst(typeof(T), false);
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)FindFirst(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
-        public static Object FindAnyObjectByType(Type type) => FindFirst(type, false);
-        public static T FindFirstObjectByType<T>() where T : Object => (T)FindFirst(typeof(T), false);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)FindFirst(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindObjectOfType<T>() where T : Object => (T)FindFirst(typeof(T), false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindFirst(typeof(T), includeInactive);
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive);
-        public static Object[] FindObjectsOfType(Type type) => Find(type, false, false).ToArray();
 
         static T[] FindAll<T>(bool includeInactive) where T : Object
         {

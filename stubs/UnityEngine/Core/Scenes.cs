@@ -2,10 +2,7 @@
 // Debug (to the console) and Application (plain values).
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Runtime.InteropServices;
 using UnityEngine.Events;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine.SceneManagement
 {
@@ -26,25 +23,15 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { m_Handle = handle; }
         internal SceneData Data => SceneManager.Get(m_Handle);
 
-        public int handle => m_Handle;
         public string name => Data?.Name;
-        public string path => Data?.Path;
         public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data?.Loaded ?? false;
-        public bool isDirty => false;
-        public bool isSubScene => false;
-        public int rootCount => Data?.Roots.Count ?? 0;
         public bool IsValid() => Data?.Valid ?? false;
 
         public GameObject[] GetRootGameObjects()
         {
             if (!IsValid()) throw new ArgumentException("The scene is invalid.");
             return Data.Roots.ToArray();
-        }
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(GetRootGameObjects());
         }
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
@@ -109,8 +96,6 @@ namespace UnityEngine.SceneManagement
         public static void RegisterSceneBuilder(string sceneName, int buildIndex, Action build) => s_Builders[sceneName] = (buildIndex, build);
 
         public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.FindAll(s => s.Loaded).Count;
-        public static Scene GetActiveScene() => new Scene(s_Active?.Handle ?? 0);
         public static Scene GetSceneAt(int index)
         {
             if (index < 0 || index >= s_Loaded.Count) throw new ArgumentException("The scene index is out of range.");
@@ -122,19 +107,6 @@ namespace UnityEngine.SceneManagement
                 if (string.Equals(sd.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(sd.Path, name, StringComparison.OrdinalIgnoreCase))
                     return new Scene(sd.Handle);
             return default;
-        }
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (var sd in s_Loaded) if (sd.BuildIndex == buildIndex && buildIndex >= 0) return new Scene(sd.Handle);
-            return default;
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            var sd = scene.Data;
-            if (sd == null || !sd.Loaded || ReferenceEquals(sd, s_Ddol)) return false;
-            SetActive(sd);
-            return true;
         }
 
         static void SetActive(SceneData sd)
@@ -149,15 +121,6 @@ namespace UnityEngine.SceneManagement
                     try { d(new Scene(old?.Handle ?? 0), new Scene(sd?.Handle ?? 0)); }
                     catch (Exception e) { Debug.LogException(e); }
                 }
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            if (GetSceneByName(sceneName).IsValid()) throw new ArgumentException("A scene named '" + sceneName + "' already exists.");
-            var sd = NewScene(sceneName, "", -1);
-            sd.Loaded = true;
-            s_Loaded.Add(sd);
-            return new Scene(sd.Handle);
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
@@ -179,40 +142,18 @@ namespace UnityEngine.SceneManagement
             return false;
         }
 
-        static string NameOf(int buildIndex)
-        {
-            foreach (var kv in s_Builders) if (kv.Value.index == buildIndex && buildIndex >= 0) return kv.Key;
-            Debug.LogError("Scene with build index " + buildIndex + " couldn't be loaded because it has not been added to the build settings.");
-            return null;
-        }
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            if (TryFind(sceneName, out var name, out var b)) DoLoad(name, sceneName, b, mode);
-        }
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            var n = NameOf(sceneBuildIndex);
-            if (n != null) LoadScene(n, mode);
-        }
-
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
             if (!TryFind(sceneName, out var name, out var b)) return null;
             var op = new AsyncOperation();
             void Tick()
             {
-                if (!op.allowSceneActivation) { op.progress = 0.9f; Engine.Post(Tick); return; }
+                if (!op.allowSceneActivation) { Engine.Post(Tick); return; }
                 DoLoad(name, sceneName, b, mode);
                 op.Complete();
             }
             Engine.Post(Tick);
             return op;
-        }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            var n = NameOf(sceneBuildIndex);
-            return n == null ? null : LoadSceneAsync(n, mode);
         }
 
         static void DoLoad(string name, string path, (int index, Action build) builder, LoadSceneMode mode)
@@ -255,8 +196,6 @@ namespace UnityEngine.SceneManagement
             Engine.Post(() => { DoUnload(sd); op.Complete(); });
             return op;
         }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
 
         static void DoUnload(SceneData sd)
         {
@@ -300,7 +239,6 @@ namespace UnityEngine
 
         internal static bool IsAsset(Object o) => s_AssetSet.Contains(o);
 
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path, Type systemTypeInstance)
         {
@@ -318,18 +256,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            string key = Key(path);
-            var result = new List<T>();
-            foreach (var kv in s_Assets)
-                if (key.Length == 0 || string.Equals(kv.Key, key, StringComparison.OrdinalIgnoreCase) || kv.Key.StartsWith(key + "/", StringComparison.OrdinalIgnoreCase))
-                    foreach (var a in kv.Value)
-                        if (!a.m_Destroyed && a is T t) result.Add(t);
-            return result.ToArray();
-        }
-        public static Object[] LoadAll(string path) => LoadAll<Object>(path);
-
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
             var result = new List<T>();
@@ -337,37 +263,20 @@ namespace UnityEngine
                 if (!o.m_Destroyed && o is T t) result.Add(t);
             return result.ToArray();
         }
-
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            var result = new List<Object>();
-            foreach (var o in Object.s_All.ToArray())
-                if (!o.m_Destroyed && type.IsInstanceOfType(o)) result.Add(o);
-            return result.ToArray();
-        }
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Debug
     {
         [ThreadStatic] static bool s_InCallback;
 
-        public static bool isDebugBuild => false;
         public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, null);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, null);
         public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
             => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
 
         static void Write(LogType type, object message, string stack)
         {
@@ -380,15 +289,12 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
-
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
-        public static event Action quitting;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
@@ -401,38 +307,6 @@ namespace UnityEngine
                     }
         }
 
-        static string Dir(string path) { Directory.CreateDirectory(path); return path.Replace('\\', '/'); }
-        static string Base => AppContext.BaseDirectory;
-
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => false;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static string unityVersion => "6000.0.32f1";
-        public static string version { get; internal set; } = "1.0";
-        public static string productName { get; internal set; } = "Game";
-        public static string companyName { get; internal set; } = "DefaultCompany";
-        public static string identifier => "com." + companyName + "." + productName.Replace(" ", "");
-        public static RuntimePlatform platform => RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
-            : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static string dataPath { get; internal set; } = Path.Combine(Base, "Game_Data").Replace('\\', '/');
-        public static string streamingAssetsPath => dataPath + "/StreamingAssets";
-        public static string persistentDataPath { get => Dir(s_Persistent); internal set => s_Persistent = value; }
-        public static string temporaryCachePath => Dir(Path.Combine(Path.GetTempPath(), companyName, productName));
-        static string s_Persistent = Path.Combine(Base, "PersistentData");
-
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode)
-        {
-            var h = quitting;
-            if (h != null)
-                foreach (Action d in h.GetInvocationList())
-                {
-                    try { d(); }
-                    catch (Exception e) { Debug.LogException(e); }
-                }
-        }
     }
 }

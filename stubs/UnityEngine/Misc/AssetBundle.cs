@@ -11,7 +11,6 @@ namespace UnityEngine
 
     public class AssetBundleRequest : AsyncOperation
     {
-        public Object asset => allAssets.Length > 0 ? allAssets[0] : null;
         public Object[] allAssets { get; internal set; } = new Object[0];
     }
 
@@ -35,8 +34,6 @@ namespace UnityEngine
 
         // Stand-in-only: marks the bundle file as holding a scene (SceneManager loads it by the name the host registered).
         public static void RegisterScene(string filePath, string scenePath) => For(filePath).scenes.Add(scenePath);
-
-        public bool isStreamedSceneAssetBundle => For(_path).scenes.Count > 0;
 
         public static AssetBundle LoadFromFile(string path)
         {
@@ -67,12 +64,7 @@ namespace UnityEngine
             return request;
         }
 
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.FindAll(b => b != null);
-
         public Object[] LoadAllAssets() => For(_path).assets.FindAll(a => a != null).ToArray();
-        public T[] LoadAllAssets<T>() where T : Object => System.Array.ConvertAll(System.Array.FindAll(LoadAllAssets(), a => a is T), a => (T)a);
-        public T LoadAsset<T>(string name) where T : Object => System.Array.Find(LoadAllAssets<T>(), a => string.Equals(a.name, Path.GetFileNameWithoutExtension(name), System.StringComparison.OrdinalIgnoreCase));
-        public string[] GetAllScenePaths() => For(_path).scenes.ToArray();
 
         public AssetBundleRequest LoadAllAssetsAsync()
         {
@@ -83,12 +75,6 @@ namespace UnityEngine
                 request.Complete();
             });
             return request;
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            Loaded.Remove(this);
-            Destroy(this);
         }
     }
 }

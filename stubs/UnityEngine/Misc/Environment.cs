@@ -8,18 +8,14 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static int depth { get; set; }
 
-        // Stand-in-only: the last texture DrawTexture drew, its tint (GUI.color then), its rect and the frame (Time.frameCount) it was drawn in.
-        public static Texture LastDrawnTexture { get; private set; }
+        // Stand-in-only: the tint (GUI.color then) of the last DrawTexture and the frame (Time.frameCount) it was drawn in.
         public static Color LastDrawnColor { get; private set; }
-        public static Rect LastDrawnRect { get; private set; }
         public static int LastDrawnFrame { get; private set; } = -1;
 
         public static void DrawTexture(Rect position, Texture image)
         {
             if (image == null) throw new System.ArgumentNullException(nameof(image), "Texture is null");
-            LastDrawnTexture = image;
             LastDrawnColor = color;
-            LastDrawnRect = position;
             LastDrawnFrame = Time.frameCount;
         }
     }

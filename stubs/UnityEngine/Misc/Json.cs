@@ -49,8 +49,6 @@ namespace UnityEngine
                 throw new System.ArgumentException("JSON parse error: " + e.Message, e);
             }
         }
-
-        public static string ToJson(object obj, bool prettyPrint = false) => obj == null ? "" : JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, Settings);
     }
 
     public static class ColorUtility

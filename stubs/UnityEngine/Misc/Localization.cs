@@ -6,7 +6,7 @@ namespace UnityEngine.Localization.Tables
 {
     public struct TableReference
     {
-        public enum Type { Empty = 0, Guid = 1, Name = 2 }
+        public enum Type { Empty = 0, Name = 2 }
 
         public Type ReferenceType { get; private set; }
         public string TableCollectionName { get; private set; }
@@ -49,7 +49,6 @@ namespace UnityEngine.Localization
         private static readonly Dictionary<string, string> Entries = new Dictionary<string, string>();
 
         public LocalizedString() { }
-        public LocalizedString(TableReference tableReference, TableEntryReference entryReference) => SetReference(tableReference, entryReference);
 
         private static string Key(TableReference table, TableEntryReference entry)
             => table.TableCollectionName + "\n" + (entry.ReferenceType == TableEntryReference.Type.Id ? entry.KeyId.ToString() : entry.Key);

@@ -6,14 +6,11 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class DownloadHandler
     {
         public byte[] data { get; private set; }
-        public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
-        public bool isDone { get; internal set; }
         public string error { get; protected set; }
 
         internal virtual bool Receive(byte[] bytes, string path)
@@ -30,7 +27,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerAudioClip(string url, AudioType audioType) => _type = audioType;
 
         public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
         public AudioClip audioClip { get; private set; }
 
         public static AudioClip GetContent(UnityWebRequest www)
@@ -141,7 +137,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : System.IDisposable
     {
-        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
+        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, DataProcessingError = 4 }
 
         private bool _sent;
 
@@ -157,7 +153,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public bool isDone { get; private set; }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -183,13 +178,11 @@ namespace UnityEngine.Networking
                     failure = downloadHandler.error;
                 }
             }
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
+            var op = new UnityWebRequestAsyncOperation();
             Engine.Post(() =>
             {
                 result = outcome;
                 error = failure;
-                isDone = true;
-                if (downloadHandler != null) downloadHandler.isDone = true;
                 op.Complete();
             });
             return op;

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2 }
+    public enum ParticleSystemGradientMode { Color = 0, TwoColors = 2 }
 
     public sealed class ParticleSystem : Component
     {
@@ -20,7 +20,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float curveMultiplier { get; set; }
             public AnimationCurve curve { get; set; }
 
@@ -38,14 +37,12 @@ namespace UnityEngine
             public ParticleSystemGradientMode mode { get; set; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
-            public Color color { get => colorMax; set => colorMax = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
         public struct Burst
         {
-            public Burst(float time, short count) : this() { this.time = time; this.count = count; }
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
         }
@@ -55,7 +52,7 @@ namespace UnityEngine
             public bool enabled, loop, playOnAwake;
             public float duration, f1, f2;
             public int maxParticles;
-            public MinMaxCurve a, b, c, d, e, f;
+            public MinMaxCurve a, b, c, d, e;
             public MinMaxGradient color;
             public ParticleSystemSimulationSpace space;
             public ParticleSystemShapeType shape;
@@ -91,9 +88,7 @@ namespace UnityEngine
             internal ParticleSystem s;
             public bool enabled { get => s._emission.enabled; set => s._emission.enabled = value; }
             public MinMaxCurve rateOverTime { get => s._emission.a; set => s._emission.a = value; }
-            public int burstCount => s._emission.bursts.Length;
             public void SetBursts(Burst[] bursts) => s._emission.bursts = (Burst[])(bursts ?? new Burst[0]).Clone();
-            public Burst GetBurst(int index) => s._emission.bursts[index];
         }
 
         public struct ShapeModule
@@ -152,8 +147,6 @@ namespace UnityEngine
         public InheritVelocityModule inheritVelocity => new InheritVelocityModule { s = this };
 
         public bool isPlaying => _playing;
-        public bool isEmitting => _playing && _emitting;
-        public int particleCount => _ages.Length;
 
         private ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 

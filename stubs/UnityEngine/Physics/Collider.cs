@@ -3,7 +3,6 @@ namespace UnityEngine
 {
     public class PhysicsMaterial : Object
     {
-        public float bounciness { get; set; }
     }
 
     public class Collider : Component

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1 }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1 }
 
     public class Rigidbody : Component
     {
@@ -22,7 +22,6 @@ namespace UnityEngine
         public float maxAngularVelocity { get; set; } = 7f;
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         public Vector3 centerOfMass
         {
@@ -43,7 +42,6 @@ namespace UnityEngine
 
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void MovePosition(Vector3 position) => transform.position = position;
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)

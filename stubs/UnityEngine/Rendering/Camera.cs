@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         private static readonly List<Camera> Enabled = new List<Camera>();
 
-        public float fieldOfView { get; set; } = 60f;
-
         public static Camera main => Enabled.Find(c => c != null && c.isActiveAndEnabled && c.gameObject.CompareTag("MainCamera"));
 
         private void OnEnable()
@@ -21,8 +19,5 @@ namespace UnityEngine
 
     public sealed class Light : Behaviour
     {
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
     }
 }

@@ -67,18 +67,13 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public bool enableInstancing { get; set; }
-        public Color color { get => GetColor(Main("_BaseColor", "_Color")); set => SetColor(Main("_BaseColor", "_Color"), value); }
-        public Texture mainTexture { get => GetTexture(Main("_BaseMap", "_MainTex")); set => SetTexture(Main("_BaseMap", "_MainTex"), value); }
 
-        private int Main(string urp, string builtIn) => Declares(Shader.PropertyToID(urp)) ? Shader.PropertyToID(urp) : Shader.PropertyToID(builtIn);
         private bool Declares(int id) => shader != null && shader.Declared.Contains(id);
 
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => _colors.ContainsKey(nameID) || _floats.ContainsKey(nameID) || _textures.ContainsKey(nameID) || Declares(nameID);
 
         public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out Color c) ? c : Declares(nameID) ? Color.white : new Color(0f, 0f, 0f, 0f);
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
-        public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float f) ? f : 0f;
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
         public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
         public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;

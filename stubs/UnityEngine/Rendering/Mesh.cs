@@ -57,7 +57,6 @@ namespace UnityEngine
             RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) => (int[])_subMeshes[submesh].Clone();
         public uint GetIndexCount(int submesh) => (uint)_subMeshes[submesh].Length;
 
         public void RecalculateBounds()

@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine): renderers as data; bounds come from the mesh moved into world space.
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum GraphicsDeviceType { Null = 4 }
 }
 
 namespace UnityEngine
@@ -82,11 +82,5 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-    }
-
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        protected override Mesh BoundsMesh() => sharedMesh;
     }
 }

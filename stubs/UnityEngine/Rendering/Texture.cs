@@ -4,11 +4,11 @@ using StbImageSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public class Texture : Object
     {
@@ -19,7 +19,6 @@ namespace UnityEngine
         public int height => H;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public virtual bool isReadable => true;
 
         internal void Resize(int w, int h, Color fill)
         {
@@ -51,7 +50,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public override bool isReadable => _readable;
 
         public static Texture2D whiteTexture
         {
@@ -75,22 +73,10 @@ namespace UnityEngine
             return true;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            Readable();
-            return W == 0 || H == 0 ? new Color(0f, 0f, 0f, 0f) : Pixels[Mathf.Clamp(y, 0, H - 1) * W + Mathf.Clamp(x, 0, W - 1)];
-        }
-
         public Color[] GetPixels()
         {
             Readable();
             return (Color[])Pixels.Clone();
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            Readable();
-            if (x >= 0 && y >= 0 && x < W && y < H) Pixels[y * W + x] = color;
         }
 
         public void SetPixels(Color[] colors)

@@ -3,10 +3,7 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
-
-    [System.Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
 
     public class TMP_FontAsset : ScriptableObject
     {
@@ -19,7 +16,6 @@ namespace TMPro
 
         public string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping { get; set; } = true;
         public Material fontSharedMaterial { get; set; }
