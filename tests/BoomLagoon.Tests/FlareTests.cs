@@ -73,7 +73,8 @@ namespace BoomLagoon.Tests
                 Assert.Contains("[Flare] Flare was picked up: air raid #", Host.LogText());
 
                 player.Holding.DropHeldItem(true);
-                Engine.Run(1.5f);
+                // A thrown flare arms once it has settled, or after five seconds wherever it is.
+                for (int i = 0; i < 12 && AirRaids.QueuedCount == 0; i++) Engine.Run(0.5f);
                 Assert.Equal(1, AirRaids.QueuedCount);
                 int raid = int.Parse(Regex.Matches(Host.LogText(), @"air raid #(\d+) called in").Last().Groups[1].Value);
                 Server.Instance.TeleportPlayer(player, flare.transform.position + new Vector3(150f, 1f, 150f), 0f);
