@@ -35,7 +35,7 @@ namespace BoomLagoon.Explosives
         {
             Listen();
             GameObject holder = SceneUtil.FindIslandHolder(scene);
-            Transform bomb = holder != null ? Find(holder.transform, Config.FatManBomb.BombName) : null;
+            Transform bomb = holder != null ? BomberManager.FindChild(holder.transform, Config.FatManBomb.BombName) : null;
             if (bomb == null)
             {
                 Plugin.Log?.LogWarning($"[FatManBomb] No '{Config.FatManBomb.BombName}' under the lagoon's IslandHolder.");
@@ -87,18 +87,6 @@ namespace BoomLagoon.Explosives
                     Destroy(fire, ps.main.duration + ps.main.startLifetime.constantMax);
                 }
             }
-        }
-
-        private static Transform Find(Transform root, string name)
-        {
-            foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
-            {
-                if (t.name == name)
-                {
-                    return t;
-                }
-            }
-            return null;
         }
 
         private static void Listen()
