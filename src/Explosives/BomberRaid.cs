@@ -41,6 +41,7 @@ namespace BoomLagoon.Explosives
 
         private Vector3 _bayLocalPos;
         private Quaternion _bayLocalRot;
+        private Vector3 _bayLocalScale;
         private Rigidbody _rig;
         private Renderer[] _bombRenderers;
 
@@ -133,6 +134,7 @@ namespace BoomLagoon.Explosives
             _siren = siren;
             _bayLocalPos = bomb.localPosition;
             _bayLocalRot = bomb.localRotation;
+            _bayLocalScale = bomb.localScale;
             _bombRenderers = bomb.GetComponentsInChildren<Renderer>(true);
             _fade = GetComponent<BomberFade>();
             _bakedAltitude = plane.position.y;
@@ -1048,6 +1050,7 @@ namespace BoomLagoon.Explosives
             _bomb.SetParent(_plane, false);
             _bomb.localPosition = _bayLocalPos;
             _bomb.localRotation = _bayLocalRot;
+            _bomb.localScale = _bayLocalScale;
             SetBombVisible(true);
         }
 

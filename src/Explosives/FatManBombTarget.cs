@@ -20,6 +20,8 @@ namespace BoomLagoon.Explosives
         private float _flashStart = -1f;
         private bool _peaked;
         private float _respawnAt;
+        // Where the map placed Cloud: an impact point's blast may have moved it since.
+        private Vector3 _cloudPlace;
 
         public bool TryDetonate(Player who)
         {
@@ -83,6 +85,14 @@ namespace BoomLagoon.Explosives
             return target;
         }
 
+        private void Start()
+        {
+            if (Cloud != null)
+            {
+                _cloudPlace = Cloud.transform.localPosition;
+            }
+        }
+
         private void Update()
         {
             if (_flashStart < 0f)
@@ -125,6 +135,10 @@ namespace BoomLagoon.Explosives
                 if (cloud != Cloud)
                 {
                     cloud.transform.position = at;
+                }
+                else
+                {
+                    cloud.transform.localPosition = _cloudPlace;
                 }
                 cloud.SetActive(true);
                 foreach (ParticleSystem ps in cloud.GetComponentsInChildren<ParticleSystem>(true))

@@ -45,6 +45,7 @@ namespace BoomLagoon.Tests
                 Assert.Contains("[Bomber] Ready: raid every 40s, lap 40s", Host.LogText());
                 Transform plane = holder.Find("Bomber/BombPlane");
                 Transform bomb = plane.Find("ABomb");
+                Vector3 size = bomb.lossyScale;
                 AudioSource siren = holder.Find("AirRaidSiren").GetComponent<AudioSource>();
 
                 Assert.True(RunUntil(() => siren.isPlaying, 60f));
@@ -61,6 +62,7 @@ namespace BoomLagoon.Tests
 
                 Assert.True(RunUntil(() => bomb.parent == plane, 15f));
                 Assert.Contains("[Bomber] ABomb hit the FatManBomb; detonating.", Host.LogText());
+                Assert.True((bomb.lossyScale - size).magnitude < 0.001f);
             }
             finally
             {
@@ -75,6 +77,8 @@ namespace BoomLagoon.Tests
             Transform holder = Holder(LagoonLayout.Travel(h => { LagoonLayout.AddBomb(h); LagoonLayout.AddBomber(h); }));
             Transform plane = holder.Find("Bomber/BombPlane");
             Transform bomb = plane.Find("ABomb");
+            Transform cloud = holder.Find("MushroomCloud");
+            Vector3 cloudPlace = cloud.position;
             try
             {
                 Assert.True(AirRaids.Enqueue(new Vector3(60f, 5f, 40f)));
@@ -94,6 +98,12 @@ namespace BoomLagoon.Tests
                 Assert.True(RunUntil(() => AirRaids.QueuedCount == 0, 20f));
                 Assert.Contains("detonated; removed from the queue (0 left).", Host.LogText());
                 Assert.True(RunUntil(() => BomberFlightPlan.Parse(HostSettings.RaidPlan)?.Home == true, 10f));
+
+                // The FatManBomb's own blast shows its cloud where the map placed it, not at the point's.
+                Assert.True(holder.Find("FatManBomb").GetComponent<FatManBombTarget>().TryDetonate(null));
+                Engine.Run(0.5f);
+                Assert.True(cloud.gameObject.activeSelf);
+                Assert.True((cloud.position - cloudPlace).magnitude < 0.001f);
             }
             finally
             {
