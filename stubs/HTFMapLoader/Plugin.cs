@@ -129,7 +129,7 @@ namespace HTFMapLoader
             return true;
         }
 
-        // Finds the radar, adds a dot per registered map (coloured from its map.json) and moves it with its island.
+        // Finds the radar and adds a dot per registered map (coloured from its map.json); the radar shows and moves it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateRadar()
         {
@@ -150,15 +150,6 @@ namespace HTFMapLoader
                 dots[map.Index].Hide();
             }
             radar.IslandDots = dots;
-            IslandManager manager = IslandManager.Instance;
-            foreach (MapPack map in _maps)
-            {
-                MapDot dot = map.Index < dots.Length ? dots[map.Index] : null;
-                IslandInfo info = manager != null ? manager.GetIslandInfo(map.Index) : null;
-                if (dot == null) continue;
-                if (!radar.IsOn || info == null) dot.Hide();
-                else radar.ShowDot(dot, info.IslandPosition);
-            }
         }
 
         // Travels the session to a registered custom island: its pack's bundle, then its scene.

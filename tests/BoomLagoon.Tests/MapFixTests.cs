@@ -107,6 +107,11 @@ namespace BoomLagoon.Tests
                 Engine.Step(1f / 30f);
                 Assert.True(dot.enabled);
                 Assert.True(Vector3.Distance(new Vector3(20f, 10f, 0f), dot.transform.localPosition) < 0.01f);
+
+                // Switched off, the radar hides the custom dots with its own.
+                AccessTools.FieldRefAccess<RadarUI, bool>("_isOn")(radar.GetComponent<RadarUI>()) = false;
+                Engine.Step(1f / 30f);
+                Assert.False(dot.enabled);
             }
             finally
             {

@@ -36,10 +36,8 @@ public class RadarUI : MonoBehaviour
 
     [SerializeField] private MapDot[] _islandDots;
     [SerializeField] private bool _isOn = true;
-    private int _gameDots;
 
     internal MapDot[] IslandDots { get => _islandDots; set => _islandDots = value; }
-    internal bool IsOn => _isOn;
 
     // The game's islands get one dot each: the spawn island the "Spawn" dot, the others copies of "Hub".
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -57,13 +55,12 @@ public class RadarUI : MonoBehaviour
             _islandDots[i] = new MapDot(t.GetComponent<Image>());
             _islandDots[i].Hide();
         }
-        _gameDots = count;
     }
 
     private void Update()
     {
         IslandManager manager = IslandManager.Instance;
-        for (int i = 0; i < _gameDots && i < _islandDots.Length; i++)
+        for (int i = 0; i < _islandDots.Length; i++)
         {
             MapDot dot = _islandDots[i];
             IslandInfo info = manager != null ? manager.GetIslandInfo(i) : null;
@@ -72,8 +69,6 @@ public class RadarUI : MonoBehaviour
             else UpdateDot(dot, info.IslandPosition);
         }
     }
-
-    internal void ShowDot(MapDot dot, Vector3 worldPosition) => UpdateDot(dot, worldPosition);
 
     private void UpdateDot(MapDot dot, Vector3 worldPosition)
     {
