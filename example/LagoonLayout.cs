@@ -83,6 +83,8 @@ namespace BoomLagoon.Example
             AddRamp(holder);
             AddGreenery(holder);
             AddSurfaces(holder);
+            // The host's spawn, on the beach beyond the FatManBomb's 70 m blast.
+            Child(holder, SpawnManager.MainSpawnPointName).transform.localPosition = new Vector3(0f, 1f, -76f);
         }
 
         // The FatManBomb on its stand, and the mushroom cloud beside it (shown by the blast).
@@ -160,7 +162,7 @@ namespace BoomLagoon.Example
             {
                 GameObject zone = Child(zones, "ClamZone" + i);
                 zone.transform.localPosition = new Vector3(20f * i - 10f, -2f, 25f);
-                zone.AddComponent<BoxCollider>().size = new Vector3(8f, 1f, 8f);
+                zone.transform.localScale = new Vector3(8f, 1f, 8f);
             }
             var birds = Child(holder, "BirdSpawners").transform;
             Child(birds, "SeagullSpawner").transform.localPosition = new Vector3(0f, 20f, -110f);

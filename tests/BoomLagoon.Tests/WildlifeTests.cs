@@ -24,7 +24,9 @@ namespace BoomLagoon.Tests
                 {
                     Assert.Contains("Clam", clam.name);
                     Assert.True(((Creature)clam).IsDead);
-                    Assert.True(Vector3.Distance(clam.transform.position, zone.position) < 1f);
+                    // Anywhere in the zone's box, which its scale sizes (8 x 8 m).
+                    Vector3 d = clam.transform.position - zone.position;
+                    Assert.True(Mathf.Abs(d.x) <= 4f && Mathf.Abs(d.z) <= 4f);
                 }
             }
         }
