@@ -188,7 +188,7 @@ namespace BoomLagoon.Tests
                 Assert.True(RunUntil(() => !IslandManager.IsLoading && Island.CurIsland != null
                     && Island.CurIsland.gameObject.scene.name == "Island1", 10f));
                 Engine.Run(0.5f);
-                Vector3 spot = Island.CurIsland.transform.position + new Vector3(40f, 0f, 30f);
+                Vector3 spot = Island.CurIsland.transform.position + new Vector3(80f, 0f, 60f);
                 Assert.True(AirRaids.Enqueue(spot));
                 Engine.Run(1f);
                 Assert.Contains("[RaidKit] Raid kit bundle not found at " + bundle, Host.LogText());

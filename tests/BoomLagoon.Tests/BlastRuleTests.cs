@@ -61,6 +61,15 @@ namespace BoomLagoon.Tests
                 Assert.True(impact.TryDetonate(null));
                 Engine.Run(0.5f);
                 Assert.True(impact.Detonated);
+                Assert.Equal(1, Count("TestDiver hit for 2000"));
+
+                // With the cap reached the underwater pass is off, so the game's own pass hits the diver.
+                int ownHits = Count("Underwater blast hit");
+                var again = FatManBombTarget.CreateImpactPoint(SceneUtil.FindIslandHolder(lagoon).transform, blast, true);
+                Assert.True(again.TryDetonate(null));
+                Engine.Run(0.5f);
+                Assert.Equal(2, Count("TestDiver hit for 2000"));
+                Assert.Equal(ownHits, Count("Underwater blast hit"));
             }
             finally
             {
@@ -77,7 +86,6 @@ namespace BoomLagoon.Tests
             Assert.Matches(@"ServerExplode .FatManBomb. at \(100.00, -0.50, 100.00\).*underwater True, .*dead fish 2\b", log);
             Assert.Equal(new[] { 1f, 0f, 1f }, cooked);
             Assert.Equal(new[] { true, false }, dead);
-            Assert.Equal(1, Count("TestDiver hit for 2000"));
             Assert.Contains("[FatManBomb] Underwater blast hit 1 player(s)", log);
         }
 

@@ -64,6 +64,7 @@ public static class ExplosionManager
         Player thrower = item.Explosive != null && item.Explosive.PlayerWhoForcedExplosion != null
             ? item.Explosive.PlayerWhoForcedExplosion : item.LastPlayer;
         bool underwater = center.y < WaterManager.GetWaterHeight(center);
+        bool underwaterPass = info.HasUnderwaterExplosion && underwater;
 
         int creaturesHit = 0;
         foreach (Creature c in Object.FindObjectsByType<Creature>(FindObjectsInactive.Exclude))
@@ -88,7 +89,7 @@ public static class ExplosionManager
             Player player = PlayerManager.GetPlayerFromBodyPart(col.transform);
             if (player != null)
             {
-                if (!underwater && dist <= info.DamageRadius && players.Add(player) && Server.Instance != null)
+                if (!underwaterPass && dist <= info.DamageRadius && players.Add(player) && Server.Instance != null)
                     Server.Instance.HitPlayer(player, info.Damage, dir * info.PlayerForce, col.transform.position, 0, thrower);
                 continue;
             }
@@ -100,7 +101,7 @@ public static class ExplosionManager
         }
 
         int fish = 0;
-        if (info.HasUnderwaterExplosion && underwater)
+        if (underwaterPass)
         {
             Vector2Int mm = info.UnderwaterFishMinMax;
             fish = Random.Range(mm.x, mm.y + 1);
