@@ -193,7 +193,7 @@ public class SceneCensus : MonoBehaviour
         int box = 0, sphere = 0, capsule = 0, mesh = 0, nonConvex = 0, other = 0, triggers = 0;
         foreach (var c in colliders)
         {
-            if (c == null || !c.gameObject.activeInHierarchy) continue;
+            if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) continue;
             if (c.isTrigger) triggers++;
             if (c is BoxCollider) box++;
             else if (c is SphereCollider) sphere++;

@@ -1255,7 +1255,7 @@ namespace BoomLagoon.Explosives
             double until = Math.Max(0, DropTime(_nextRaid) - now);
 
             // The warning climbs over the final second before the drop.
-            float warn = lead > 0      ? Mathf.Clamp01((float)((lead + 1 - until) / 1f)) : 0f;
+            float warn = lead > 0      ? Mathf.Clamp01((float)((1 - until) / 1f)) : 0f;
 
             // While the bomb is falling or being held: the full call.
             bool ignited = _falling || _holding;

@@ -171,11 +171,12 @@ internal static class FatManBombExplosionPatch
     }
 
     /// <summary>
-    /// Runs even when ServerExplode throws, so the flag cannot leak into a later explosion.
+    /// Runs even when ServerExplode throws, so neither flag can leak into a later explosion.
     /// </summary>
     static void Finalizer()
     {
         _serverExplodeIsFatManBomb = false;
+        _cookCreaturesKilledDuringExplosion = false;
     }
 
     static void Postfix(Item item)

@@ -102,7 +102,7 @@ namespace BoomLagoon.Explosives
             {
                 // While the load runs, this check does nothing and the spawn waits for a later
                 // check after the prefab arrives.
-                if (_bomberPrefab != null)
+                if (_bomberPrefab != null && !_failed)
                     Spawn();
                 else if (!_loading && !_failed)
                     StartCoroutine(Load());

@@ -265,6 +265,7 @@ namespace BoomLagoon.Explosives
             // pitch.
             if (_toneClip == null || !Mathf.Approximately(_toneClipFrequency, frequency))
             {
+                if (_toneClip != null) Destroy(_toneClip);
                 _toneClip = BuildRingingClip(frequency);
                 _toneClipFrequency = frequency;
                 _toneSource.clip = _toneClip;

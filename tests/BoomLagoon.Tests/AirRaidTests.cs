@@ -26,9 +26,11 @@ namespace BoomLagoon.Tests
         internal static Transform Holder(UnityEngine.SceneManagement.Scene scene) =>
             scene.GetRootGameObjects().First(r => r.name == "IslandHolder").transform;
 
-        private static string HudText() =>
+        private static TextMeshProUGUI HudLabel() =>
             UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude)
-                .FirstOrDefault(l => l.transform.root.name == "BoomLagoon_BombTimerHud")?.text;
+                .FirstOrDefault(l => l.transform.root.name == "BoomLagoon_BombTimerHud");
+
+        private static string HudText() => HudLabel()?.text;
 
         private static float Flat(Vector3 a, float x, float z) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(x, z));
 
@@ -52,7 +54,11 @@ namespace BoomLagoon.Tests
                 double sirenAt = BomberRaid.NetTime();
                 Engine.Step(1f / 30f);
                 Assert.Matches(@"^Next bomb  0:1[45]$", HudText());
+                // The warning red only climbs over the final second before the drop.
+                Assert.Equal(Color.white, HudLabel().color);
 
+                Assert.True(RunUntil(() => BomberRaid.NetTime() - sirenAt >= 14.5, 15f));
+                Assert.NotEqual(Color.white, HudLabel().color);
                 Assert.True(RunUntil(() => bomb.parent != plane, 16f));
                 Assert.InRange(BomberRaid.NetTime() - sirenAt, 14.9, 15.2);
                 float released = bomb.position.y;
