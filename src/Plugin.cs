@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 namespace BoomLagoon
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("com.howtofish.maploader")]
+    [BepInDependency(HTFMapLoaderGuid)]
     public class Plugin : BaseUnityPlugin
     {
         public const string PluginGuid    = "melrevo.howtofish.boomlagoon";

@@ -15,12 +15,12 @@ public class BomberManager : LagoonSceneComponent
         yield return null;
         yield return null;
 
-        Transform root = FindByName(scene, "Bomber");
+        Transform root = FindByName(scene, Config.Bomber.RootName);
         if (root == null) yield break;
 
-        Transform plane = FindChild(root, "BombPlane");
-        Transform bomb = FindChild(root, "ABomb");
-        Transform siren = FindByName(scene, "AirRaidSiren");
+        Transform plane = FindChild(root, Config.Bomber.PlaneName);
+        Transform bomb = FindChild(root, Config.Bomber.BombName);
+        Transform siren = FindByName(scene, Config.Bomber.SirenName);
         AudioSource sirenSource = siren != null ? siren.GetComponent<AudioSource>() : null;
         if (plane == null || bomb == null)
         {

@@ -1176,7 +1176,7 @@ namespace BoomLagoon.Explosives
             if (_fade == null || delta <= 0f) return;
             _plane.GetPositionAndRotation(out Vector3 pos, out Quaternion rot);
             bool agreed = !_tracked
-                || Vector3.Distance(pos, _lastPos + _vel * delta) < 8f
+                || Vector3.Distance(pos, _lastPos + _vel * delta) < JumpMeters
                 && Quaternion.Angle(_lastRot, rot) < MaxTurnDegreesPerSecond * delta;
             _smoothFor = agreed ? _smoothFor + delta : 0f;
 

@@ -236,7 +236,7 @@ internal static class FatManBombExplosionPatch
         // Case-insensitive after stripping the clone suffix, so spawned copies match too.
         return string.Equals(
             SceneUtil.StripClone(item.gameObject.name),
-            "FatManBomb",
+            Config.FatManBomb.BombName,
             System.StringComparison.OrdinalIgnoreCase
         );
     }

@@ -183,7 +183,7 @@ namespace BoomLagoon.Explosives
         private static IEnumerator Gather(Preparation prep)
         {
             Scene scene = prep.Island.gameObject.scene;
-            string[] matchNames = "PalmLeafs,Foliage,PineTreeLeafs,PineTreeSmall,Fern".Split(',');
+            string[] matchNames = Config.FatManBomb.KillLeafsMatchNames.Split(',');
             Dictionary<Material, Material> scorchedBySource = new Dictionary<Material, Material>();
             int budget = TransformsPerFrame;
             foreach (GameObject root in scene.GetRootGameObjects())

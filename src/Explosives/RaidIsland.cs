@@ -16,7 +16,7 @@ namespace BoomLagoon.Explosives
         /// <summary>
         /// The lagoon is matched by scene name, while the custom island lookup uses LagoonMapId.
         /// </summary>
-        public static bool IsLagoon => Current != null && string.Equals(Current.gameObject.scene.name, "TournamentLagoon", System.StringComparison.OrdinalIgnoreCase);
+        public static bool IsLagoon => Current != null && string.Equals(Current.gameObject.scene.name, LagoonSceneComponent.LagoonSceneName, System.StringComparison.OrdinalIgnoreCase);
 
         public static Scene Scene => Current != null ? Current.gameObject.scene : default;
 

@@ -221,12 +221,12 @@ namespace BoomLagoon.Explosives
             _holder.transform.position = origin;
 
             GameObject planeObject = Object.Instantiate(_bomberPrefab, _holder.transform);
-            planeObject.name = "Bomber";
+            planeObject.name = Config.Bomber.RootName;
             planeObject.transform.localPosition = Vector3.zero;
             GameObject cloudObject = _cloudPrefab != null
                 ? Object.Instantiate(_cloudPrefab, _holder.transform) : null;
             if (cloudObject != null)
-                cloudObject.name = "MushroomCloud";
+                cloudObject.name = Config.FatManBomb.MushroomCloudObjectName;
             GameObject sirenObject = _sirenPrefab != null
                 ? Object.Instantiate(_sirenPrefab, _holder.transform) : null;
             // A siren prefab without an AudioSource still spawns, but the raid then gets a null
@@ -238,8 +238,8 @@ namespace BoomLagoon.Explosives
             // Hand the kit and its cloud to the bomb manager before rigging the raid.
             FatManBombManager.UseRaidKit(this, cloudObject);
 
-            Transform planeTransform = BomberManager.FindChild(planeObject.transform, "BombPlane");
-            Transform bombTransform = BomberManager.FindChild(planeObject.transform, "ABomb");
+            Transform planeTransform = BomberManager.FindChild(planeObject.transform, Config.Bomber.PlaneName);
+            Transform bombTransform = BomberManager.FindChild(planeObject.transform, Config.Bomber.BombName);
             // This marks the whole kit as failed, not only this spawn, so no later island tries
             // again this session.
             if (planeTransform == null || bombTransform == null)
@@ -352,11 +352,11 @@ namespace BoomLagoon.Explosives
                         _fadeMaterial = material;
                     if (asset is GameObject prefab)
                     {
-                        if (Is(prefab.name, "Bomber"))
+                        if (Is(prefab.name, Config.Bomber.RootName))
                             _bomberPrefab = prefab;
-                        else if (Is(prefab.name, "MushroomCloud"))
+                        else if (Is(prefab.name, Config.FatManBomb.MushroomCloudObjectName))
                             _cloudPrefab = prefab;
-                        else if (Is(prefab.name, "AirRaidSiren"))
+                        else if (Is(prefab.name, Config.Bomber.SirenName))
                             _sirenPrefab = prefab;
                     }
                 }

@@ -10,7 +10,7 @@ namespace BoomLagoon.MapLoaderFixes
     /// </summary>
     public class CurrentIslandSync : MonoBehaviour
     {
-        private const string LagoonMapId = "tournament_lagoon";
+        internal const string LagoonMapId = "tournament_lagoon";
 
         private ServerSave _seen;
         private bool _pending;

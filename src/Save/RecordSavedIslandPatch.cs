@@ -25,7 +25,7 @@ namespace BoomLagoon.Save
 
             bool lagoon = CurrentIslandSync.IsLagoonIndex(OnlineIslandManager.CurIsland);
             // A null id is written whenever the current island is not the lagoon.
-            LagoonSaveStore.WriteActiveMapId(save, lagoon ? "tournament_lagoon" : null);
+            LagoonSaveStore.WriteActiveMapId(save, lagoon ? CurrentIslandSync.LagoonMapId : null);
         }
     }
 }

@@ -16,19 +16,19 @@ public class FootstepSurfaces : LagoonSceneComponent
     /// stripped) → footstep sound.</summary>
     private static readonly Dictionary<string, string> StepSoundBySurface = new Dictionary<string, string>
     {
-        { "LagoonTerrain", "Footstep_Sand_V" },
-        { "Pier", "Footstep_Wood_V" },
-        { "Pier_box", "Footstep_Wood_V" },
-        { "PierPlatform", "Footstep_Wood_V" },
-        { "GatheringPlatform", "Footstep_Wood_V" },
-        { "Ramp", "Footstep_Wood_V" },
-        { "Base", "Footstep_Wood_V" },
-        { "Cap", "Footstep_Wood_V" },
-        { "Step", "Footstep_Wood_V" },
-        { "BenchSmall", "Footstep_Wood_V" },
-        { "Tent", "Footstep_Wood_V" },
-        { "MilitaryBox", "Footstep_Metal_V" },
-        { "MilitaryBox2", "Footstep_Metal_V" },
+        { "LagoonTerrain", SandStepSound },
+        { "Pier", WoodStepSound },
+        { "Pier_box", WoodStepSound },
+        { "PierPlatform", WoodStepSound },
+        { "GatheringPlatform", WoodStepSound },
+        { "Ramp", WoodStepSound },
+        { "Base", WoodStepSound },
+        { "Cap", WoodStepSound },
+        { "Step", WoodStepSound },
+        { "BenchSmall", WoodStepSound },
+        { "Tent", WoodStepSound },
+        { "MilitaryBox", MetalStepSound },
+        { "MilitaryBox2", MetalStepSound },
     };
 
     /// <summary>
@@ -39,7 +39,7 @@ public class FootstepSurfaces : LagoonSceneComponent
         new System.Text.RegularExpressions.Regex(@"\s*\(\d+\)$");
 
     /// <summary>
-    /// These match the values used in the lookup table above; the table spells them out itself.
+    /// The game's footstep sounds that the lookup table above hands out.
     /// </summary>
     private const string SandStepSound = "Footstep_Sand_V";
     private const string WoodStepSound = "Footstep_Wood_V";
