@@ -38,7 +38,7 @@ internal static class FlareBuyPatch
     {
         // Item ID 210 is the flare's purchase; every other purchase runs the game's own BuyItem
         // unchanged.
-        if (__0 != 210) return true;
+        if (__0 != FlareDefinition.PurchaseRequestId) return true;
         try { Sell(__instance, __1, __2, __3, __4); }
         catch (Exception e) { Plugin.Log?.LogError($"[Flare] Selling a flare failed: {e}"); }
         // Always skips the original for a flare sale, even when Sell threw, so the game never also
@@ -58,7 +58,7 @@ internal static class FlareBuyPatch
                                      || replaced.SyncedHolder != player)))
             return;
 
-        if (!MoneyManager.CanAfford(500, Currency.Credits)) return;
+        if (!MoneyManager.CanAfford(FlareDefinition.Cost, Currency.Credits)) return;
         // The local host's client already prepared the pickup in FlarePurchasable.Interact; only
         // remote players need it done here.
         if (!((NetworkBehaviour)player).Owner.IsLocalClient)
@@ -66,7 +66,7 @@ internal static class FlareBuyPatch
 
         // Pay before anything is moved or spawned; undoing an half-finished
         // purchase over the network is not worth the extra checks on the host.
-        MoneyManager.RemoveMoney(500, player, Currency.Credits);
+        MoneyManager.RemoveMoney(FlareDefinition.Cost, player, Currency.Credits);
         if (replaced != null)
         {
             // If the held item can't be stored, it is let go of rather than destroyed.

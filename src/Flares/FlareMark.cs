@@ -12,20 +12,20 @@ namespace BoomLagoon.Flares
     /// </summary>
     internal static class FlareMark
     {
-        private const string BaseItem = "badball";
+        private const string BaseItem = FlareDefinition.BaseItemKey;
         /// <summary>
         /// Missing lookups for these are tolerated; CopyHoldPose and CopyLooks log and keep the
         /// Badball's settings.
         /// </summary>
-        private const string BodyItem = "crabmeat";   // the flare borrows its grip from this item
-        private const string SoundItem = "dynamite";  // and its icon pose and sounds from this one
+        private const string BodyItem = FlareDefinition.HoldPoseItemKey;   // the flare borrows its grip from this item
+        private const string SoundItem = FlareDefinition.LooksItemKey;  // and its icon pose and sounds from this one
 
         /// <summary>
         /// A flare is recognised only by this skin on a Badball; the skin is synced and saved, so
         /// it carries the flare across clients and loads.
         /// </summary>
-        internal const byte Skin = 241;
-        internal const string FlareName = "Air Raid Flare";
+        internal const byte Skin = FlareDefinition.Marker;
+        internal const string FlareName = FlareDefinition.DisplayName;
 
         private static Item _basePrefab;
 

@@ -50,7 +50,7 @@ public class FlareShop : LagoonSceneComponent
         }
 
         Build(holder.transform, at);
-        Plugin.Log?.LogInfo($"[Flare] {"Air Raid Flare"} for sale at ({at.x:F1}, {at.z:F1}), on the FatManBomb.");
+        Plugin.Log?.LogInfo($"[Flare] {FlareDefinition.DisplayName} for sale at ({at.x:F1}, {at.z:F1}), on the FatManBomb.");
     }
 
     /// <summary>The point near the FatManBomb, set on the water's surface.</summary>
@@ -99,7 +99,7 @@ public class FlareShop : LagoonSceneComponent
         col.center = new Vector3(0f, 0.3f, 0f);
         col.size = new Vector3(0.8f, 1.8f, 0.8f);
 
-        var model = new GameObject("Flare");
+        var model = new GameObject(FlareModel.BodyName);
         model.transform.SetParent(root.transform, false);
         FlareModel.Dress(model);
         // Lowers the model by 0.495 so it sits near the water while the root floats 0.4 above it.
@@ -153,16 +153,16 @@ internal sealed class FlarePurchasable : Purchasable
         Item flare = FlareMark.BasePrefab;
         if (flare == null) return;
         player.Hands.PrepareForItemPickup(flare.ID);
-        Server.Instance.BuyItem((byte)210, player, player.Holding.HeldItem,
+        Server.Instance.BuyItem(FlareDefinition.PurchaseRequestId, player, player.Holding.HeldItem,
                                 _modelsToOutline[0].transform.position,
                                 transform.rotation * Quaternion.Euler(90f, 0f, 0f), false);
     }
 
     private void Refresh()
     {
-        _customCost = 500;
+        _customCost = FlareDefinition.Cost;
         _customCurrency = Currency.Credits;
-        _hoverString = $"{"Air Raid Flare"}\n${500}\n{SpriteManager.GetPickUpInput()}";
+        _hoverString = $"{FlareDefinition.DisplayName}\n${FlareDefinition.Cost}\n{SpriteManager.GetPickUpInput()}";
     }
 }
 
