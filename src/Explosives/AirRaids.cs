@@ -169,7 +169,7 @@ internal static class AirRaidQueue
     /// <summary>Host-gated `dequeue`: drops the oldest raid not in the air.</summary>
     public static bool RemoveNextWaiting()
     {
-        if (!BoomLagoon.Net.HostSettings.IsHost) return false;
+        if (!HostSettings.IsHost) return false;
         ResetIfNewSession();
         for (int i = 0; i < Entries.Count; i++)
         {
@@ -185,7 +185,7 @@ internal static class AirRaidQueue
     /// <summary>Host-gated `clearqueue`: the active pass finishes, the rest go.</summary>
     public static void ClearWaiting()
     {
-        if (!BoomLagoon.Net.HostSettings.IsHost) return;
+        if (!HostSettings.IsHost) return;
         ResetIfNewSession();
         // The active raid, if any, is kept so its run can finish and Complete it.
         Entries.RemoveAll(e => e != _active);
@@ -194,7 +194,7 @@ internal static class AirRaidQueue
     /// <summary>Host-gated `recall`: empties the queue and brings the plane back.</summary>
     public static void Recall()
     {
-        if (!BoomLagoon.Net.HostSettings.IsHost) return;
+        if (!HostSettings.IsHost) return;
         ResetIfNewSession();
         Entries.Clear();
         _active = null;

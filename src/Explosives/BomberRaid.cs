@@ -692,7 +692,7 @@ namespace BoomLagoon.Explosives
             float period = 0f, lap = 0f;
             if (queued)
             {
-                period = (float)Math.Max((double)Config.Bomber.QueuedRaidDelaySeconds.Value,
+                period = (float)Math.Max(Config.Bomber.QueuedRaidDelaySeconds.Value,
                     HostSettings.SirenLeadSeconds + 1d);
                 // The queued lap divides the period into whole laps; a 90s period with a 40s lap
                 // rounds to 2 laps of 45s, and never fewer than one lap.
@@ -1255,7 +1255,7 @@ namespace BoomLagoon.Explosives
             double until = Math.Max(0, DropTime(_nextRaid) - now);
 
             // The warning climbs over the final second before the drop.
-            float warn = lead > 0      ? Mathf.Clamp01((float)((1 - until) / 1f)) : 0f;
+            float warn = lead > 0 ? Mathf.Clamp01((float)(1 - until)) : 0f;
 
             // While the bomb is falling or being held: the full call.
             bool ignited = _falling || _holding;
@@ -1318,7 +1318,7 @@ namespace BoomLagoon.Explosives
 
         private static double LapSeconds()
         {
-            return Math.Max(1d, (double)HostSettings.LapSeconds);
+            return Math.Max(1d, HostSettings.LapSeconds);
         }
 
         /// <summary>The raid interval, at least one second past the siren's lead, rounded up to whole laps.</summary>
@@ -1327,7 +1327,7 @@ namespace BoomLagoon.Explosives
             double lap = LapSeconds();
             // The interval never falls below the siren lead plus one second, so the siren for one
             // raid cannot start before the previous drop.
-            double interval = Math.Max((double)HostSettings.RaidIntervalSeconds, HostSettings.SirenLeadSeconds + 1d);
+            double interval = Math.Max(HostSettings.RaidIntervalSeconds, HostSettings.SirenLeadSeconds + 1d);
             // The interval is rounded up to whole laps so every drop lands at the same point of
             // the lap; with a 60s lap and a 90s interval the period is 120s, and an interval under
             // one lap still gives one full lap.

@@ -30,7 +30,7 @@ namespace BoomLagoon.Explosives
                 return false;
             }
             // Looked up by OnlineIslandManager's current island, not by the Island object itself.
-            if (BoomLagoon.MapLoaderFixes.CustomIslands.TryGetIslandInfo(OnlineIslandManager.CurIsland, out IslandInfo info))
+            if (CustomIslands.TryGetIslandInfo(OnlineIslandManager.CurIsland, out IslandInfo info))
             {
                 // Reading IslandPosition may throw; the catch falls through to the transform
                 // position.

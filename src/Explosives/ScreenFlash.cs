@@ -291,7 +291,7 @@ namespace BoomLagoon.Explosives
             float fundamental = Mathf.Max(1f, Mathf.Round(safeFrequency * 2f));
             // Four half-hertz units above it, so the high sine is 2 Hz higher and the two beat
             // twice a second.
-            float partial = fundamental + Mathf.Round(4f);
+            float partial = fundamental + 4f;
             float low = fundamental * 0.5f;
             float high = partial * 0.5f;
 
@@ -304,7 +304,7 @@ namespace BoomLagoon.Explosives
                 // source volume applies.
                 double combined = System.Math.Sin(2 * System.Math.PI * low * t) * 0.49
                     + System.Math.Sin(2 * System.Math.PI * high * t) * 0.11;
-                data[i] = (float)(combined);
+                data[i] = (float)combined;
             }
 
             AudioClip clip = AudioClip.Create(

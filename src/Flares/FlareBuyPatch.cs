@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using FishNet.Object;
 using HarmonyLib;
 using UnityEngine;
 using BoomLagoon.Explosives;
@@ -52,16 +51,16 @@ internal static class FlareBuyPatch
         Item flare = FlareMark.BasePrefab;
         // Bails out if the player's hands changed since the request: another item being picked up,
         // or the held item no longer the one sent or no longer held by this player.
-        if (flare == null || player == null || ((NetworkBehaviour)player).IsDeinitializing
+        if (flare == null || player == null || player.IsDeinitializing
             || player.Holding.UninitializedHeldItem != null || player.Holding.HeldItem != replaced
-            || (replaced != null && (((NetworkBehaviour)replaced).IsDeinitializing
+            || (replaced != null && (replaced.IsDeinitializing
                                      || replaced.SyncedHolder != player)))
             return;
 
         if (!MoneyManager.CanAfford(FlareDefinition.Cost, Currency.Credits)) return;
         // The local host's client already prepared the pickup in FlarePurchasable.Interact; only
         // remote players need it done here.
-        if (!((NetworkBehaviour)player).Owner.IsLocalClient)
+        if (!player.Owner.IsLocalClient)
             player.Hands.PrepareForItemPickup(flare.ID);
 
         // Pay before anything is moved or spawned; undoing an half-finished

@@ -135,8 +135,7 @@ namespace BoomLagoon.Flares
             _bodyMaterial = new Material(source) { name = "BoomLagoon_Flare" };
             // Glow above 1 makes the tube light up beyond its base colour.
             _bodyMaterial.SetFloat(EmissionId, Glow);
-            _bodyMesh = BuildBody(Lift).ToMesh("BoomLagoon_Flare",
-                p => new Vector3(p.x, p.y, p.z));
+            _bodyMesh = BuildBody(Lift).ToMesh("BoomLagoon_Flare", p => p);
             _iconMesh = BuildIconMesh();
         }
 
