@@ -224,8 +224,8 @@ namespace BoomLagoon.Explosives
             {
                 // This is the second difference of position over the squared step length, an
                 // estimate of the path's curvature vector at the head of the lap.
-                Vector2 v0 = (XZ(step) - 2f * XZ(zero) + XZ(back)) / (ds * ds);
-                Quaternion framed = FlightFrame(_phase0Dir, v0, (float)(_lapPerimeter / LapSeconds()));
+                Vector2 curvature = (XZ(step) - 2f * XZ(zero) + XZ(back)) / (ds * ds);
+                Quaternion framed = FlightFrame(_phase0Dir, curvature, (float)(_lapPerimeter / LapSeconds()));
                 // The nose offset maps the computed flight frame onto the model's real rotation,
                 // so legs fly the model with the same attitude the clip gives it.
                 _noseOffset = Quaternion.Inverse(framed) * _phase0Rot;
@@ -667,15 +667,15 @@ namespace BoomLagoon.Explosives
         {
             // The leg starts a few seconds ahead so the plan can reach every client before its
             // start time; the starting pose is sampled at that future time.
-            double plan = now + LegLeadSeconds;
+            double legStart = now + LegLeadSeconds;
             Vector2 from;
-            Vector2 from0;
+            Vector2 fromDir;
             float fromLapSeconds;
             // If the plane will still be flying the current leg at the start time, the new leg
             // departs from that leg's sampled position and speed, otherwise from the circle.
-            if (InLeg(_plan, plan))
+            if (InLeg(_plan, legStart))
             {
-                SampleLeg(_plan, plan, out from, out from0, out _, out float legSpeed);
+                SampleLeg(_plan, legStart, out from, out fromDir, out _, out float legSpeed);
                 // A leg speed is turned into an equivalent lap time so both ends of the leg share
                 // one unit; the divisor is held above zero.
                 fromLapSeconds = _lapPerimeter / Mathf.Max(0.001f, legSpeed);
@@ -683,7 +683,7 @@ namespace BoomLagoon.Explosives
             else
             {
                 var circle = _plan.Destination;
-                SampleCircle(circle, plan, out from, out from0);
+                SampleCircle(circle, legStart, out from, out fromDir);
                 fromLapSeconds = (float)CircleLap(circle);
             }
 
@@ -702,16 +702,16 @@ namespace BoomLagoon.Explosives
             float toLapSeconds = lap > 0f ? lap : (float)LapSeconds();
             var next = new BomberFlightPlan
             {
-                Seq = _plan.Seq + 1, TStart = plan, Home = home,
+                Seq = _plan.Seq + 1, TStart = legStart, Home = home,
                 TargetX = target.x, TargetZ = target.y,
-                StartX = from.x, StartZ = from.y, StartDirX = from0.x, StartDirZ = from0.y,
+                StartX = from.x, StartZ = from.y, StartDirX = fromDir.x, StartDirZ = fromDir.y,
                 FromLapSeconds = fromLapSeconds, ToLapSeconds = toLapSeconds,
                 Lap = lap, Period = period,
             };
             // The leg duration takes ground speeds from perimeter over lap time at each end, and
             // is held to at least the minimum leg time below.
             double travel = BuildLeg(next).Duration(_lapPerimeter / fromLapSeconds, _lapPerimeter / toLapSeconds);
-            next.TArrive = plan + Math.Max(MinLegSeconds, travel);
+            next.TArrive = legStart + Math.Max(MinLegSeconds, travel);
 
             HostSettings.SetRaidPlan(next.Serialize());
             // Owed marks that the next drop on the destination circle belongs to the queued raid,
@@ -1153,11 +1153,6 @@ namespace BoomLagoon.Explosives
             return found;
         }
 
-        /// <summary>
-        /// Fades the plane out when it jumps or turns sharply, carrying a ghost of it along its
-        /// last straight heading meanwhile, and back in once its motion has agreed with a
-        /// straight line for a few seconds.
-        /// </summary>
         private const float MaxTurnDegreesPerSecond = 35f;
 
         private BomberFade _fade;
@@ -1170,6 +1165,11 @@ namespace BoomLagoon.Explosives
         private const float SettleSeconds = 5f;
         private const float ManeuverFadeSeconds = 2f;
 
+        /// <summary>
+        /// Fades the plane out when it jumps or turns sharply, carrying a ghost of it along its
+        /// last straight heading meanwhile, and back in once its motion has agreed with a
+        /// straight line for a few seconds.
+        /// </summary>
         private void HideManeuvers()
         {
             float delta = Time.deltaTime;

@@ -150,10 +150,10 @@ namespace BoomLagoon.Explosives
         {
             fadeIn = Mathf.Max(0.0001f, fadeIn);
             // The length of the fade-out at the end of the ring.
-            float sustain = Mathf.Clamp(ringDuration * 0.5f, 0.75f, 4f);
+            float fadeOut = Mathf.Clamp(ringDuration * 0.5f, 0.75f, 4f);
             // If the fade-in runs past ringDuration minus the fade-out, the hold is skipped and
             // the fade-out shortens to fit.
-            float sustainEnd = Mathf.Max(fadeIn, ringDuration - sustain);
+            float sustainEnd = Mathf.Max(fadeIn, ringDuration - fadeOut);
 
             for (float t = 0f; t < ringDuration; t += Time.unscaledDeltaTime)
             {
