@@ -9,7 +9,7 @@ namespace BoomLagoon.Explosives
     /// </summary>
     internal static class RaidIsland
     {
-        private const string LagoonMapId = "tournament_lagoon";
+        internal const string LagoonMapId = "tournament_lagoon";
 
         public static Island Current => Island.CurIsland;
 

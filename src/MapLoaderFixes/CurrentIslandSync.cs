@@ -1,4 +1,5 @@
 using System;
+using BoomLagoon.Explosives;
 using BoomLagoon.Save;
 using UnityEngine;
 
@@ -10,8 +11,6 @@ namespace BoomLagoon.MapLoaderFixes
     /// </summary>
     public class CurrentIslandSync : MonoBehaviour
     {
-        internal const string LagoonMapId = "tournament_lagoon";
-
         private ServerSave _seen;
         private bool _pending;
 
@@ -22,7 +21,7 @@ namespace BoomLagoon.MapLoaderFixes
         {
             foreach (CustomIslands.Entry e in CustomIslands.All)
             {
-                if (!string.Equals(e.Id, LagoonMapId, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(e.Id, RaidIsland.LagoonMapId, StringComparison.OrdinalIgnoreCase)) continue;
                 index = e.Index;
                 return true;
             }
@@ -37,7 +36,7 @@ namespace BoomLagoon.MapLoaderFixes
             if (save != _seen)
             {
                 _seen = save;
-                _pending = save != null && LagoonSaveStore.ReadActiveMapId(save) == LagoonMapId;
+                _pending = save != null && LagoonSaveStore.ReadActiveMapId(save) == RaidIsland.LagoonMapId;
             }
             if (!_pending || !TryGetLagoonIndex(out byte lagoon)) return;
 

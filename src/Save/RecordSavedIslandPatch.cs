@@ -1,5 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
+using BoomLagoon.Explosives;
 using BoomLagoon.MapLoaderFixes;
 
 namespace BoomLagoon.Save
@@ -25,7 +26,7 @@ namespace BoomLagoon.Save
 
             bool lagoon = CurrentIslandSync.IsLagoonIndex(OnlineIslandManager.CurIsland);
             // A null id is written whenever the current island is not the lagoon.
-            LagoonSaveStore.WriteActiveMapId(save, lagoon ? CurrentIslandSync.LagoonMapId : null);
+            LagoonSaveStore.WriteActiveMapId(save, lagoon ? RaidIsland.LagoonMapId : null);
         }
     }
 }
