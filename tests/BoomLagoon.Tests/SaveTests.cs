@@ -11,8 +11,8 @@ namespace BoomLagoon.Tests
     {
         private static byte LagoonIndex => HTFMapLoader.Plugin.Maps.First(m => m.Id == LagoonLayout.MapId).Index;
 
-        [Fact]
-        public void Save_OnLagoonRecordsItsId_ElsewhereRecordsNone()
+        /// <summary>Saves on the lagoon into a test save folder, runs the test's body, and puts the folder back.</summary>
+        private static void AfterLagoonSave(System.Action body)
         {
             Host.Ensure();
             string was = SaveManager.SaveDirectory;
@@ -21,6 +21,19 @@ namespace BoomLagoon.Tests
             {
                 LagoonLayout.Travel(holder => { });
                 SaveManager.SaveServer();
+                body();
+            }
+            finally
+            {
+                SaveManager.SaveDirectory = was;
+            }
+        }
+
+        [Fact]
+        public void Save_OnLagoonRecordsItsId_ElsewhereRecordsNone()
+        {
+            AfterLagoonSave(() =>
+            {
                 Assert.Equal(LagoonLayout.MapId, LagoonSaveStore.ReadActiveMapId(SaveManager.CurServerSave));
 
                 OnlineIslandManager.Instance.TravelToIsland(0);
@@ -31,23 +44,14 @@ namespace BoomLagoon.Tests
                 SaveManager.SaveServer();
                 Assert.Null(LagoonSaveStore.ReadActiveMapId(SaveManager.CurServerSave));
                 Assert.Single(Directory.GetFiles(SaveManager.SaveDirectory));
-            }
-            finally
-            {
-                SaveManager.SaveDirectory = was;
-            }
+            });
         }
 
         [Fact]
         public void Load_LagoonSaveAfterItsIndexChanged_ReturnsToLagoon()
         {
-            Host.Ensure();
-            string was = SaveManager.SaveDirectory;
-            SaveManager.SaveDirectory = Path.Combine(Host.Root, "Saves");
-            try
+            AfterLagoonSave(() =>
             {
-                LagoonLayout.Travel(holder => { });
-                SaveManager.SaveServer();
                 string path = SaveManager.ServerSavePath();
                 byte stale = (byte)(LagoonIndex + 1);
                 File.WriteAllText(path, File.ReadAllText(path).Replace($"\"CurIsland\": {LagoonIndex}", $"\"CurIsland\": {stale}"));
@@ -57,11 +61,7 @@ namespace BoomLagoon.Tests
                 Engine.Step(1f / 30f);
                 Assert.Equal(LagoonIndex, OnlineIslandManager.CurIsland);
                 Assert.Contains($"[Save] The save was made on the lagoon as island {stale}; its index is now {LagoonIndex}.", Host.LogText());
-            }
-            finally
-            {
-                SaveManager.SaveDirectory = was;
-            }
+            });
         }
     }
 }
